@@ -1,0 +1,38 @@
+using System.Diagnostics;
+using System.IO.Pipes;
+using System.Reflection;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ObbeVan.Tests;
+
+// The built programs, started as their users start them.
+internal static class Programs
+{
+    public static string Output { get; } = typeof(Programs).Assembly
+        .GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "ProgramOutput").Value!;
+
+    // ObbeVan.NativeHost.exe under Mono, with Chrome's stdin and stdout in the test's hands.
+    public static Started StartHost() => new(Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Output, "ObbeVan.NativeHost.exe") + "\"")
+    {
+        UseShellExecute = false,
+        RedirectStandardInput = true,
+        RedirectStandardOutput = true,
+    })!);
+
+    public static NamedPipeServerStream ServePipe() =>
+        new(ExtensionPipe.Name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+}
+
+// A started program that is ended with the test.
+internal sealed class Started(Process process) : IDisposable
+{
+    public Process Process { get; } = process;
+
+    public void Dispose()
+    {
+        if (!Process.HasExited) Process.Kill();
+        Process.Dispose();
+    }
+}
