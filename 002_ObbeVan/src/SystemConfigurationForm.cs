@@ -224,7 +224,7 @@ internal sealed partial class SystemConfigurationForm : Form
         var profile = FindProfile(e.ProfileName);
         var showsIt = string.Equals(_currentProfile, e.ProfileName, StringComparison.OrdinalIgnoreCase);
 
-        if (e.Kind == WebFilterKind.Url)
+        if (e.Kind == BlocklistKind.Url)
         {
             if (profile is not null)
             {
@@ -1019,7 +1019,7 @@ internal sealed partial class SystemConfigurationForm : Form
         // reaches the .exe test below in one piece. Quotes are stripped only after splitting, so a
         // comma inside quotes still splits the field.
         foreach (string token in text.Split(['\r', '\n', ',', ';', '\t'],
-                     StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                     StringSplitOptions.RemoveEmptyEntries).Select(part => part.Trim()))
         {
             // Spaces inside the quotes are trimmed as well.
             string item = token.Trim('"', '\'').Trim();

@@ -140,7 +140,7 @@ internal sealed class CheckedDropDown : ComboBox
         var rowsShown = Math.Min(visibleItems, list.Items.Count);
         // IntegralHeight is off, so the height is exact: 8 of 20 rows at ItemHeight 17 and 96 dpi
         // gives 8 * 17 + 4 = 140.
-        list.Size = new Size(Width, list.ItemHeight * rowsShown + LogicalToDeviceUnits(4));
+        list.Size = new Size(Width, list.ItemHeight * rowsShown + this.LogicalToDeviceUnits(4));
         var syncing = false;
         list.ItemCheck += (_, e) =>
         {
@@ -184,11 +184,11 @@ internal sealed class CheckedDropDown : ComboBox
     // reading flows down the first column before wrapping across.
     private Control CreateGrid(string[] items, int rows)
     {
-        var pad = LogicalToDeviceUnits(4);
+        var pad = this.LogicalToDeviceUnits(4);
         var panel = new Panel { BackColor = SystemColors.Window, Font = Font };
         var boxes = items.Select(text => new CheckBox { Text = text, AutoSize = true, Font = Font }).ToArray();
         // Max throws on an empty sequence, so items must not be empty.
-        var columnWidth = boxes.Max(b => b.PreferredSize.Width) + LogicalToDeviceUnits(6);
+        var columnWidth = boxes.Max(b => b.PreferredSize.Width) + this.LogicalToDeviceUnits(6);
         var rowHeight = boxes.Max(b => b.PreferredSize.Height);
         for (var i = 0; i < boxes.Length; i++)
         {

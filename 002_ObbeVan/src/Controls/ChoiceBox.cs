@@ -99,7 +99,7 @@ internal sealed class ChoiceBox : Control
         _open = true;
         Invalidate();
         // The anchor is the field's bottom-right corner, 4 logical pixels lower.
-        _menu.ShowAt(this, PointToScreen(new Point(Width, Height + LogicalToDeviceUnits(4))), Width);
+        _menu.ShowAt(this, PointToScreen(new Point(Width, Height + this.LogicalToDeviceUnits(4))), Width);
     }
 
     private void Choose(string choice)
@@ -119,9 +119,9 @@ internal sealed class ChoiceBox : Control
 
         // The stroke is at least one device pixel and inset by half of it, so the outline is not
         // clipped at the edges.
-        var ring = Math.Max(1, LogicalToDeviceUnits(1));
+        var ring = Math.Max(1, this.LogicalToDeviceUnits(1));
         using (var border = PopupTheme.Rounded(new RectangleF(ring / 2f, ring / 2f,
-                   Width - ring, Height - ring), LogicalToDeviceUnits(4)))
+                   Width - ring, Height - ring), this.LogicalToDeviceUnits(4)))
         using (var fill = new SolidBrush(PopupTheme.Input))
         using (var pen = new Pen(_open || Focused ? PopupTheme.Orange : PopupTheme.Line, ring))
         {
@@ -129,14 +129,14 @@ internal sealed class ChoiceBox : Control
             g.DrawPath(pen, border);
         }
 
-        var inset = LogicalToDeviceUnits(12);
-        var glyphArea = LogicalToDeviceUnits(10);
-        using (var font = AppFonts.Create(LogicalToDeviceUnits(13)))
+        var inset = this.LogicalToDeviceUnits(12);
+        var glyphArea = this.LogicalToDeviceUnits(10);
+        using (var font = AppFonts.Create(this.LogicalToDeviceUnits(13)))
         {
             var showing = Value is null;
             PopupTheme.DrawText(g, showing ? EmptyText : Value, font,
                 showing || !Enabled ? PopupTheme.Placeholder : PopupTheme.Text,
-                new RectangleF(inset, 0, Width - inset * 2 - glyphArea - LogicalToDeviceUnits(8), Height),
+                new RectangleF(inset, 0, Width - inset * 2 - glyphArea - this.LogicalToDeviceUnits(8), Height),
                 StringAlignment.Near, StringAlignment.Center, ellipsis: true);
 
             // At 96 dpi and Width 200 the chevron centre is x = 200 - 12 - 5 = 183, and the
@@ -145,7 +145,7 @@ internal sealed class ChoiceBox : Control
             var cy = Height / 2f;
             var reach = glyphArea / 2f;
             using var chevron = new Pen(Enabled ? PopupTheme.Muted : PopupTheme.Placeholder,
-                    Math.Max(1.2f, 1.6f * DeviceDpi / 96f))
+                    Math.Max(1.2f, 1.6f * this.DeviceDpi / 96f))
                 { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round };
             g.DrawLines(chevron, new[]
             {

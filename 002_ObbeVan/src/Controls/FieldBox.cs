@@ -71,17 +71,17 @@ internal sealed class FieldBox : Control
     {
         base.OnLayout(levent);
         // Font tracks the monitor: the shared 13pt face at the form's own DPI.
-        if (_font is null || _fontDpi != DeviceDpi)
+        if (_font is null || _fontDpi != this.DeviceDpi)
         {
             var old = _font;
-            _font = AppFonts.Create(LogicalToDeviceUnits(13));
-            _fontDpi = DeviceDpi;
+            _font = AppFonts.Create(this.LogicalToDeviceUnits(13));
+            _fontDpi = this.DeviceDpi;
             _box.Font = _font;
             // The old font is disposed only after the box has switched to the new one.
             old?.Dispose();
         }
         // Single-line box vertically centred, with the inset applied to its width.
-        var pad = LogicalToDeviceUnits(12);
+        var pad = this.LogicalToDeviceUnits(12);
         var boxH = _box.PreferredHeight;
         // Height 40 with a preferred height of 20 puts the box at y = 10. Width is held at 1 or
         // more when padding exceeds the shell.
@@ -101,9 +101,9 @@ internal sealed class FieldBox : Control
         SharpPaint.Prepare(g);
         g.Clear(BackColor);
         // This uses the same one-pixel-minimum, half-inset outline as ChoiceBox.
-        var ring = Math.Max(1, LogicalToDeviceUnits(1));
+        var ring = Math.Max(1, this.LogicalToDeviceUnits(1));
         using var border = PopupTheme.Rounded(new RectangleF(ring / 2f, ring / 2f,
-            Width - ring, Height - ring), LogicalToDeviceUnits(4));
+            Width - ring, Height - ring), this.LogicalToDeviceUnits(4));
         using var fill = new SolidBrush(PopupTheme.Input);
         // Focused fields share the popup's one accent; rest state keeps the line colour.
         using var pen = new Pen(_box.Focused ? PopupTheme.Orange : PopupTheme.Line, ring);

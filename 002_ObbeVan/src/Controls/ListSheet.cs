@@ -16,7 +16,7 @@ internal sealed class ListSheet : Control
     private readonly FieldBox? _field;
     private readonly RaisedButton _action;
     private readonly SheetList _list;
-    private readonly Tween _closeHover = new(0f);
+    private readonly Tween _closeHover = new(0f, 150);
     private string _message = string.Empty;
     private string _hint = string.Empty;
     private bool _messageIsError;
@@ -124,16 +124,16 @@ internal sealed class ListSheet : Control
         // height.
         if (Width <= 0 || Height <= 0) return;
 
-        int pad = LogicalToDeviceUnits(PadX);
-        int pady = LogicalToDeviceUnits(PadY);
+        int pad = this.LogicalToDeviceUnits(PadX);
+        int pady = this.LogicalToDeviceUnits(PadY);
         int inner = Width - pad * 2;
-        int row = LogicalToDeviceUnits(40);
+        int row = this.LogicalToDeviceUnits(40);
         // Below the close X, which shares the title's row.
-        int top = pady + LogicalToDeviceUnits(HeadHeight) + LogicalToDeviceUnits(16);
+        int top = pady + this.LogicalToDeviceUnits(HeadHeight) + this.LogicalToDeviceUnits(16);
         if (_field is not null)
         {
-            int button = LogicalToDeviceUnits(72);
-            int gap = LogicalToDeviceUnits(10);
+            int button = this.LogicalToDeviceUnits(72);
+            int gap = this.LogicalToDeviceUnits(10);
             // At 96 DPI on a 400 wide sheet, inner is 356, the field is 356 - 72 - 10 = 274 wide,
             // and the button sits at x 306.
             _field.SetBounds(pad, top, inner - button - gap, row);
@@ -146,13 +146,13 @@ internal sealed class ListSheet : Control
 
         top += row;
         using Graphics g = CreateGraphics();
-        using Font body = AppFonts.Create(LogicalToDeviceUnits(13));
-        using Font hint = AppFonts.Create(LogicalToDeviceUnits(12));
+        using Font body = AppFonts.Create(this.LogicalToDeviceUnits(13));
+        using Font hint = AppFonts.Create(this.LogicalToDeviceUnits(12));
         // A note sits between the field and the list; with none, the list starts as it would.
         _messageBounds = RectangleF.Empty;
         if (_message.Length > 0)
         {
-            top += LogicalToDeviceUnits(8);
+            top += this.LogicalToDeviceUnits(8);
             // Measuring with the inner width counts every wrapped line. This is the same font and
             // width DrawWrapped uses, so the box holds the drawn text.
             float noteHeight = g.MeasureString(_message, body, inner).Height;
@@ -161,7 +161,7 @@ internal sealed class ListSheet : Control
             top += (int)Math.Ceiling(noteHeight);
         }
 
-        int listTop = top + LogicalToDeviceUnits(14);
+        int listTop = top + this.LogicalToDeviceUnits(14);
         // The bottom edge moves upward: the link first, then the hint, and the list fills whatever
         // is left.
         float bottom = Height - pady;
@@ -169,27 +169,27 @@ internal sealed class ListSheet : Control
         _linkBounds = RectangleF.Empty;
         if (_linkText is not null)
         {
-            using Font link = AppFonts.CreateMedium(LogicalToDeviceUnits(12));
+            using Font link = AppFonts.CreateMedium(this.LogicalToDeviceUnits(12));
             SizeF size = PopupTheme.MeasureText(g, _linkText, link);
-            float height = LogicalToDeviceUnits(12) * 1.4f;
+            float height = this.LogicalToDeviceUnits(12) * 1.4f;
             // Two extra pixels of width, which the underline gives back by ending at Right - 2.
             _linkBounds = new RectangleF(pad, bottom - height, size.Width + 2, height);
-            bottom = _linkBounds.Top - LogicalToDeviceUnits(8);
+            bottom = _linkBounds.Top - this.LogicalToDeviceUnits(8);
         }
         _hintBounds = RectangleF.Empty;
         if (_hint.Length > 0)
         {
             float height = g.MeasureString(_hint, hint, inner).Height;
             _hintBounds = new RectangleF(pad, bottom - height, inner, height);
-            bottom = _hintBounds.Top - LogicalToDeviceUnits(12);
+            bottom = _hintBounds.Top - this.LogicalToDeviceUnits(12);
         }
         else if (_linkText is not null)
         {
             // With a link but no hint, the list keeps a small extra gap above the link.
-            bottom -= LogicalToDeviceUnits(4);
+            bottom -= this.LogicalToDeviceUnits(4);
         }
         // The list is at least 42 units tall, even when less room is left above the hint or link.
-        _list.SetBounds(pad, listTop, inner, Math.Max(LogicalToDeviceUnits(42), (int)bottom - listTop));
+        _list.SetBounds(pad, listTop, inner, Math.Max(this.LogicalToDeviceUnits(42), (int)bottom - listTop));
     }
 
     protected override void OnMouseMove(MouseEventArgs e)
@@ -253,9 +253,9 @@ internal sealed class ListSheet : Control
         SharpPaint.Prepare(g);
         g.Clear(PopupTheme.Card);
 
-        int pad = LogicalToDeviceUnits(PadX);
-        int pady = LogicalToDeviceUnits(PadY);
-        using (Font heading = AppFonts.CreateMedium(LogicalToDeviceUnits(15)))
+        int pad = this.LogicalToDeviceUnits(PadX);
+        int pady = this.LogicalToDeviceUnits(PadY);
+        using (Font heading = AppFonts.CreateMedium(this.LogicalToDeviceUnits(15)))
         {
             PopupTheme.DrawText(
                 g, _title, heading, PopupTheme.Text,
@@ -263,7 +263,7 @@ internal sealed class ListSheet : Control
                     pad,
                     pady,
                     CloseBounds.Left - pad,
-                    LogicalToDeviceUnits(HeadHeight)));
+                    this.LogicalToDeviceUnits(HeadHeight)));
         }
         Rectangle close = CloseBounds;
         float hover = _closeHover.Value;
@@ -275,23 +275,23 @@ internal sealed class ListSheet : Control
         // The stroke is 1.6 px at 96 DPI and grows with DPI (2.4 at 144), and it is never thinner
         // than 1.2.
         PopupTheme.DrawCross(
-            g, close, LogicalToDeviceUnits(10), Math.Max(1.2f, 1.6f * DeviceDpi / 96f),
+            g, close, this.LogicalToDeviceUnits(10), Math.Max(1.2f, 1.6f * this.DeviceDpi / 96f),
             PopupTheme.Blend(PopupTheme.Muted, PopupTheme.Text, hover));
 
-        using Font body = AppFonts.Create(LogicalToDeviceUnits(13));
-        using Font hintFont = AppFonts.Create(LogicalToDeviceUnits(12));
+        using Font body = AppFonts.Create(this.LogicalToDeviceUnits(13));
+        using Font hintFont = AppFonts.Create(this.LogicalToDeviceUnits(12));
         DrawWrapped(g, _message, body, _messageIsError ? PopupTheme.Danger : PopupTheme.Muted, _messageBounds);
         DrawWrapped(g, _hint, hintFont, PopupTheme.Muted, _hintBounds);
         // The link bounds stay empty until the first layout, so nothing is drawn before then.
         if (_linkText is not null && !_linkBounds.IsEmpty)
         {
-            using Font link = AppFonts.CreateMedium(LogicalToDeviceUnits(12));
+            using Font link = AppFonts.CreateMedium(this.LogicalToDeviceUnits(12));
             Color color = _linkHot ? PopupTheme.OrangeHover : PopupTheme.Orange;
             PopupTheme.DrawText(g, _linkText, link, color, _linkBounds, StringAlignment.Near, StringAlignment.Center, false);
             // Half the height plus 0.45 of the font size, plus one unit, puts the underline just
             // below the glyphs.
-            float baseline = _linkBounds.Top + (_linkBounds.Height / 2f) + (link.Size * 0.45f) + LogicalToDeviceUnits(1);
-            using Pen line = new(color, Math.Max(1, LogicalToDeviceUnits(1)));
+            float baseline = _linkBounds.Top + (_linkBounds.Height / 2f) + (link.Size * 0.45f) + this.LogicalToDeviceUnits(1);
+            using Pen line = new(color, Math.Max(1, this.LogicalToDeviceUnits(1)));
             g.DrawLine(line, _linkBounds.Left, baseline, _linkBounds.Right - 2, baseline);
         }
     }
@@ -317,8 +317,8 @@ internal sealed class ListSheet : Control
         {
             // A square HeadHeight on each side at the top right inside the padding. It shares the
             // title's row, and the title is clipped at its left edge.
-            int size = LogicalToDeviceUnits(ListSheet.HeadHeight);
-            return new Rectangle(Width - LogicalToDeviceUnits(ListSheet.PadX) - size, LogicalToDeviceUnits(ListSheet.PadY), size, size);
+            int size = this.LogicalToDeviceUnits(ListSheet.HeadHeight);
+            return new Rectangle(Width - this.LogicalToDeviceUnits(ListSheet.PadX) - size, this.LogicalToDeviceUnits(ListSheet.PadY), size, size);
         }
     }
 }

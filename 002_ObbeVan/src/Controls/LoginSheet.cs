@@ -19,8 +19,8 @@ internal sealed class LoginSheet : Control
     private readonly FieldBox _email;
     private readonly FieldBox _password;
     private readonly RaisedButton _login;
-    private readonly Tween _closeHover = new(0f);
-    private readonly Tween _signUpHover = new(0f);
+    private readonly Tween _closeHover = new(0f, 150);
+    private readonly Tween _signUpHover = new(0f, 150);
     private string _message = string.Empty;
     private bool _messageIsError = true;
     private bool _busy;
@@ -144,55 +144,55 @@ internal sealed class LoginSheet : Control
         base.OnLayout(levent);
         if (Width <= 0 || Height <= 0) return;
 
-        int pad = LogicalToDeviceUnits(PadX);
-        int pady = LogicalToDeviceUnits(PadY);
+        int pad = this.LogicalToDeviceUnits(PadX);
+        int pady = this.LogicalToDeviceUnits(PadY);
         int inner = Width - pad * 2;
-        int row = LogicalToDeviceUnits(RowHeight);
-        int label = LogicalToDeviceUnits(LabelHeight);
+        int row = this.LogicalToDeviceUnits(RowHeight);
+        int label = this.LogicalToDeviceUnits(LabelHeight);
 
-        int top = pady + LogicalToDeviceUnits(HeadHeight);
-        _subtitleBounds = new RectangleF(pad, top, inner, LogicalToDeviceUnits(PadY));
+        int top = pady + this.LogicalToDeviceUnits(HeadHeight);
+        _subtitleBounds = new RectangleF(pad, top, inner, this.LogicalToDeviceUnits(PadY));
         // Vertical gaps reuse the PadY and PadX values, so changing either constant moves the
         // whole form.
-        top += LogicalToDeviceUnits(PadY) + LogicalToDeviceUnits(PadX);
+        top += this.LogicalToDeviceUnits(PadY) + this.LogicalToDeviceUnits(PadX);
 
         // The login with Google is the more visible of the two ways in, so it goes first.
         _google.SetFaceBounds(new Rectangle(pad, top, inner, row));
-        top += row + LogicalToDeviceUnits(14);
+        top += row + this.LogicalToDeviceUnits(14);
 
-        _dividerBounds = new RectangleF(pad, top, inner, LogicalToDeviceUnits(PadY));
-        top += LogicalToDeviceUnits(PadY) + LogicalToDeviceUnits(14);
+        _dividerBounds = new RectangleF(pad, top, inner, this.LogicalToDeviceUnits(PadY));
+        top += this.LogicalToDeviceUnits(PadY) + this.LogicalToDeviceUnits(14);
 
         _emailLabel = new RectangleF(pad, top, inner, label);
-        top += label + LogicalToDeviceUnits(6);
+        top += label + this.LogicalToDeviceUnits(6);
         _email.SetBounds(pad, top, inner, row);
-        top += row + LogicalToDeviceUnits(16);
+        top += row + this.LogicalToDeviceUnits(16);
 
         _passwordLabel = new RectangleF(pad, top, inner, label);
-        top += label + LogicalToDeviceUnits(6);
+        top += label + this.LogicalToDeviceUnits(6);
         _password.SetBounds(pad, top, inner, row);
-        top += row + LogicalToDeviceUnits(PadX);
+        top += row + this.LogicalToDeviceUnits(PadX);
 
         _login.SetFaceBounds(new Rectangle(pad, top, inner, row));
         top += row;
 
         using Graphics g = CreateGraphics();
-        using Font body = AppFonts.Create(LogicalToDeviceUnits(13));
+        using Font body = AppFonts.Create(this.LogicalToDeviceUnits(13));
 
         // The note sits directly under the button; with no note, the sign-up line takes its place.
         _messageBounds = RectangleF.Empty;
         if (_message.Length > 0)
         {
-            top += LogicalToDeviceUnits(12);
+            top += this.LogicalToDeviceUnits(12);
             float height = g.MeasureString(_message, body, inner).Height;
             _messageBounds = new RectangleF(pad, top, inner, height);
             top += (int)Math.Ceiling(height);
         }
         // The LabelHeight gap comes before the sign-up line whether or not a note is shown.
-        top += LogicalToDeviceUnits(LabelHeight);
+        top += this.LogicalToDeviceUnits(LabelHeight);
 
-        _signUpLine = new RectangleF(pad, top, inner, LogicalToDeviceUnits(PadY));
-        using Font bold = AppFonts.CreateMedium(LogicalToDeviceUnits(13));
+        _signUpLine = new RectangleF(pad, top, inner, this.LogicalToDeviceUnits(PadY));
+        using Font bold = AppFonts.CreateMedium(this.LogicalToDeviceUnits(13));
         float questionWidth = PopupTheme.MeasureText(g, SignUpQuestion, body).Width;
         float linkWidth = PopupTheme.MeasureText(g, SignUpLink, bold).Width;
         // The question and the link are centred together as one line. With inner 356, a question
@@ -251,13 +251,13 @@ internal sealed class LoginSheet : Control
         SharpPaint.Prepare(g);
         g.Clear(PopupTheme.Card);
 
-        int pad = LogicalToDeviceUnits(PadX);
-        int pady = LogicalToDeviceUnits(PadY);
-        using (Font heading = AppFonts.CreateMedium(LogicalToDeviceUnits(15)))
+        int pad = this.LogicalToDeviceUnits(PadX);
+        int pady = this.LogicalToDeviceUnits(PadY);
+        using (Font heading = AppFonts.CreateMedium(this.LogicalToDeviceUnits(15)))
         {
             PopupTheme.DrawText(
                 g, "Login", heading, PopupTheme.Text,
-                new RectangleF(pad, pady, CloseBounds.Left - pad, LogicalToDeviceUnits(HeadHeight)));
+                new RectangleF(pad, pady, CloseBounds.Left - pad, this.LogicalToDeviceUnits(HeadHeight)));
         }
         Rectangle close = CloseBounds;
         float hover = _closeHover.Value;
@@ -267,16 +267,16 @@ internal sealed class LoginSheet : Control
             g.FillEllipse(tint, close);
         }
         PopupTheme.DrawCross(
-            g, close, LogicalToDeviceUnits(10), Math.Max(1.2f, 1.6f * DeviceDpi / 96f),
+            g, close, this.LogicalToDeviceUnits(10), Math.Max(1.2f, 1.6f * this.DeviceDpi / 96f),
             PopupTheme.Blend(PopupTheme.Muted, PopupTheme.Text, hover));
 
-        using Font body = AppFonts.Create(LogicalToDeviceUnits(13));
-        using Font bold = AppFonts.CreateMedium(LogicalToDeviceUnits(13));
+        using Font body = AppFonts.Create(this.LogicalToDeviceUnits(13));
+        using Font bold = AppFonts.CreateMedium(this.LogicalToDeviceUnits(13));
         PopupTheme.DrawText(g, LoginSheet.Subtitle, body, PopupTheme.Muted, _subtitleBounds);
 
         DrawDivider(g, body);
 
-        using (Font label = AppFonts.CreateMedium(LogicalToDeviceUnits(12)))
+        using (Font label = AppFonts.CreateMedium(this.LogicalToDeviceUnits(12)))
         {
             PopupTheme.DrawText(g, "Email", label, PopupTheme.Muted, _emailLabel);
             PopupTheme.DrawText(g, "Password", label, PopupTheme.Muted, _passwordLabel);
@@ -297,10 +297,10 @@ internal sealed class LoginSheet : Control
     {
         RectangleF area = _dividerBounds;
         float textWidth = PopupTheme.MeasureText(g, "or", font).Width;
-        float gap = LogicalToDeviceUnits(16);
+        float gap = this.LogicalToDeviceUnits(16);
         float centreX = area.Left + area.Width / 2f;
         float centreY = area.Top + area.Height / 2f;
-        using (Pen line = new(PopupTheme.Line, Math.Max(1, LogicalToDeviceUnits(1))))
+        using (Pen line = new(PopupTheme.Line, Math.Max(1, this.LogicalToDeviceUnits(1))))
         {
             // Both halves of the rule stop one gap short of the centred "or".
             g.DrawLine(line, area.Left, centreY, centreX - (textWidth / 2f) - gap, centreY);
@@ -308,7 +308,7 @@ internal sealed class LoginSheet : Control
         }
         PopupTheme.DrawText(
             g, "or", font, PopupTheme.Placeholder, area,
-            StringAlignment.Center, StringAlignment.Center, underline: false);
+            StringAlignment.Center, StringAlignment.Center, ellipsis: false);
     }
 
     private void DrawSignUp(Graphics g, Font body, Font bold)
@@ -320,17 +320,17 @@ internal sealed class LoginSheet : Control
         PopupTheme.DrawText(
             g, SignUpQuestion, body, PopupTheme.Muted,
             new RectangleF(line.Left - questionWidth, line.Top, questionWidth, line.Height),
-            StringAlignment.Near, StringAlignment.Center, underline: false);
+            StringAlignment.Near, StringAlignment.Center, ellipsis: false);
 
         PopupTheme.DrawText(
             g, SignUpLink, bold, PopupTheme.Text, line,
-            StringAlignment.Near, StringAlignment.Center, underline: false);
+            StringAlignment.Near, StringAlignment.Center, ellipsis: false);
         // Half the line height below the centre puts the rule at the bottom of the text line. Its
         // colour fades from the placeholder to the text colour with hover.
         float baseline = line.Top + (line.Height / 2f) + (bold.GetHeight(g) / 2f);
         using Pen rule = new(
             PopupTheme.Blend(PopupTheme.Placeholder, PopupTheme.Text, _signUpHover.Value),
-            Math.Max(1, LogicalToDeviceUnits(1)));
+            Math.Max(1, this.LogicalToDeviceUnits(1)));
         g.DrawLine(rule, line.Left, baseline, line.Right, baseline);
     }
 
@@ -338,9 +338,9 @@ internal sealed class LoginSheet : Control
     {
         get
         {
-            int size = LogicalToDeviceUnits(LoginSheet.HeadHeight);
+            int size = this.LogicalToDeviceUnits(LoginSheet.HeadHeight);
             return new Rectangle(
-                Width - LogicalToDeviceUnits(LoginSheet.PadX) - size, LogicalToDeviceUnits(LoginSheet.PadY), size, size);
+                Width - this.LogicalToDeviceUnits(LoginSheet.PadX) - size, this.LogicalToDeviceUnits(LoginSheet.PadY), size, size);
         }
     }
 }

@@ -31,7 +31,7 @@ internal sealed class PauseRoster : Control
     public int Rows => _rows;
 
     /// <summary>The height the rows are painted at, rule included.</summary>
-    public int PreferredHeight => LogicalToDeviceUnits(RowHeight) * _rows + LineWidth;
+    public int PreferredHeight => this.LogicalToDeviceUnits(RowHeight) * _rows + LineWidth;
 
     public void Show(int slots, int durationMinutes, int used, int activeSlot, TimeSpan activeRemaining)
     {
@@ -60,8 +60,8 @@ internal sealed class PauseRoster : Control
         using SolidBrush line = new(PopupTheme.Line);
         g.FillRectangle(line, 0, 0, Width, rule);
 
-        int rowHeight = LogicalToDeviceUnits(RowHeight);
-        using Font body = AppFonts.Create(LogicalToDeviceUnits(13));
+        int rowHeight = this.LogicalToDeviceUnits(RowHeight);
+        using Font body = AppFonts.Create(this.LogicalToDeviceUnits(13));
         using Font struck = new(body, FontStyle.Strikeout);
         for (int i = 0; i < _rows; i++)
         {
@@ -89,7 +89,7 @@ internal sealed class PauseRoster : Control
         }
     }
 
-    private int LineWidth => Math.Max(1, LogicalToDeviceUnits(1));
+    private int LineWidth => Math.Max(1, this.LogicalToDeviceUnits(1));
 
     private static string Format(int totalSeconds)
     {

@@ -242,7 +242,7 @@ internal sealed class PopupHeader : Control
     {
         var pill = RightPill;
         // The menu is anchored at the pill's right edge, 6 logical px below its bottom.
-        MenuRequested?.Invoke(this, PointToScreen(new Point((int)pill.Right, (int)pill.Bottom + LogicalToDeviceUnits(6))));
+        MenuRequested?.Invoke(this, PointToScreen(new Point((int)pill.Right, (int)pill.Bottom + this.LogicalToDeviceUnits(6))));
     }
 
     protected override void OnMouseMove(MouseEventArgs e)
@@ -324,8 +324,8 @@ internal sealed class PopupHeader : Control
         {
             // The title pill takes no hover.
             DrawFace(graphics, title, title.Height / 2f, 0);
-            using var titleFont = AppFonts.CreateMedium(LogicalToDeviceUnits(TitleFontSize));
-            var textArea = RectangleF.Inflate(title, -LogicalToDeviceUnits(TitlePadX), 0);
+            using var titleFont = AppFonts.CreateMedium(this.LogicalToDeviceUnits(TitleFontSize));
+            var textArea = RectangleF.Inflate(title, -this.LogicalToDeviceUnits(TitlePadX), 0);
             PopupTheme.DrawText(graphics, _title, titleFont, _titleMuted ? PopupTheme.Muted : PopupTheme.Text,
                 textArea, StringAlignment.Center, StringAlignment.Center, true);
         }
@@ -341,7 +341,7 @@ internal sealed class PopupHeader : Control
 
     private void DrawFace(Graphics g, RectangleF face, float radius, float hover)
     {
-        var scale = DeviceDpi / 96f;
+        var scale = this.DeviceDpi / 96f;
         // A wide soft shadow is drawn first, then a tight darker one under the face.
         PopupTheme.DrawShadow(g, face, radius, 3f * scale, 6f * scale, 0.45f);
         PopupTheme.DrawShadow(g, face, radius, 1f * scale, 2f * scale, 0.35f);
@@ -428,7 +428,7 @@ internal sealed class PopupHeader : Control
         // period (700 ms). Alpha therefore swings between 0.3 and 1.0.
         var intensity = (float)((1 - Math.Cos(phase)) / 2);
         // The ring is 2 px at 96 DPI and 3 px at 144 DPI, but never thinner than 1.5 px.
-        var width = Math.Max(1.5f, 2f * DeviceDpi / 96f);
+        var width = Math.Max(1.5f, 2f * this.DeviceDpi / 96f);
         // A pen strokes centred on its path. Insetting by half the width keeps the whole ring
         // inside the avatar circle.
         var ring = RectangleF.Inflate(circle, -width / 2f, -width / 2f);
@@ -442,7 +442,7 @@ internal sealed class PopupHeader : Control
     /// </summary>
     private void DrawLock(Graphics g, RectangleF bounds)
     {
-        var size = LogicalToDeviceUnits(LockSize);
+        var size = this.LogicalToDeviceUnits(LockSize);
         var unit = size / 24f;
         var left = bounds.Left + (bounds.Width - size) / 2f;
         var top = bounds.Top + (bounds.Height - size) / 2f;
@@ -481,7 +481,7 @@ internal sealed class PopupHeader : Control
 
     private void DrawDots(Graphics g, RectangleF bounds)
     {
-        var size = LogicalToDeviceUnits(DotsSize);
+        var size = this.LogicalToDeviceUnits(DotsSize);
         var unit = size / 24f;
         var centerX = bounds.Left + bounds.Width / 2f;
         var centerY = bounds.Top + bounds.Height / 2f;
@@ -499,11 +499,11 @@ internal sealed class PopupHeader : Control
         // stands clear of the dots.
         if (_updateBadge)
         {
-            var badge = LogicalToDeviceUnits(8);
-            var scale = DeviceDpi / 96f;
+            var badge = this.LogicalToDeviceUnits(8);
+            var scale = this.DeviceDpi / 96f;
             using var badgeBrush = new SolidBrush(PopupTheme.Orange);
             // The badge's outline is at least 1 px wide.
-            using var gap = new Pen(PopupTheme.Button, Math.Max(1, LogicalToDeviceUnits(2)));
+            using var gap = new Pen(PopupTheme.Button, Math.Max(1, this.LogicalToDeviceUnits(2)));
             // The badge sits up and right of the glyph centre, scaled with DPI.
             var ring = new RectangleF(centerX + 2.5f * scale, centerY - 11.5f * scale, badge, badge);
             g.FillEllipse(badgeBrush, ring);
@@ -516,7 +516,7 @@ internal sealed class PopupHeader : Control
         get
         {
             var m = PopupTheme.ShadowMargin;
-            return new Padding(LogicalToDeviceUnits(m.Left), LogicalToDeviceUnits(m.Top), LogicalToDeviceUnits(m.Right), LogicalToDeviceUnits(m.Bottom));
+            return new Padding(this.LogicalToDeviceUnits(m.Left), this.LogicalToDeviceUnits(m.Top), this.LogicalToDeviceUnits(m.Right), this.LogicalToDeviceUnits(m.Bottom));
         }
     }
 
@@ -548,14 +548,14 @@ internal sealed class PopupHeader : Control
         get
         {
             var row = Row;
-            var width = LogicalToDeviceUnits(RightPillWidth);
+            var width = this.LogicalToDeviceUnits(RightPillWidth);
             return new RectangleF(row.Right - width, row.Top, width, row.Height);
         }
     }
 
-    private float LockCenter => RightPill.Left + LogicalToDeviceUnits(LockInset);
+    private float LockCenter => RightPill.Left + this.LogicalToDeviceUnits(LockInset);
 
-    private float MenuCenter => RightPill.Right - LogicalToDeviceUnits(MenuInset);
+    private float MenuCenter => RightPill.Right - this.LogicalToDeviceUnits(MenuInset);
 
     private RectangleF LockBounds
     {
@@ -585,7 +585,7 @@ internal sealed class PopupHeader : Control
 
     private RectangleF Spot(float centerX)
     {
-        var size = LogicalToDeviceUnits(WashSize);
+        var size = this.LogicalToDeviceUnits(WashSize);
         var pill = RightPill;
         return new RectangleF(centerX - size / 2f, pill.Top + (pill.Height - size) / 2f, size, size);
     }
@@ -599,7 +599,7 @@ internal sealed class PopupHeader : Control
     {
         get
         {
-            var gap = LogicalToDeviceUnits(TitleGap);
+            var gap = this.LogicalToDeviceUnits(TitleGap);
             var left = AccountBounds.Right + gap;
             var right = RightPill.Left - gap;
             var available = right - left;
@@ -613,12 +613,12 @@ internal sealed class PopupHeader : Control
             // The title is measured on every call, so the width follows the current text and the
             // device DPI.
             using var measure = CreateGraphics();
-            using var titleFont = AppFonts.CreateMedium(LogicalToDeviceUnits(TitleFontSize));
+            using var titleFont = AppFonts.CreateMedium(this.LogicalToDeviceUnits(TitleFontSize));
             var measured = PopupTheme.MeasureText(measure, _title, titleFont);
-            var wanted = measured.Width + LogicalToDeviceUnits(TitlePadX) * 2;
+            var wanted = measured.Width + this.LogicalToDeviceUnits(TitlePadX) * 2;
             var width = Math.Min(available, (float)Math.Ceiling(wanted));
             var row = Row;
-            var axis = _axis.HasValue ? row.Left + _axis.Value - LogicalToDeviceUnits(TitleAxisShift) : left + available / 2f;
+            var axis = _axis.HasValue ? row.Left + _axis.Value - this.LogicalToDeviceUnits(TitleAxisShift) : left + available / 2f;
             // The round comes before the clamp, so snapping to whole pixels can never push the
             // pill into the title gap. Width is capped at the available band, so right − width is
             // never below left and the clamp bounds never cross.

@@ -146,7 +146,7 @@ internal sealed class PopupMenu : ContextMenuStrip
         base.OnSizeChanged(e);
         // Below 2 px there is no room for a rounded shape, so the previous region is kept.
         if (Width < 2 || Height < 2) return;
-        float radius = DeviceDpi / 96f * 6f;
+        float radius = this.DeviceDpi / 96f * 6f;
         using var path = PopupTheme.Rounded(new RectangleF(0, 0, Width, Height), radius);
         var old = Region;
         Region = new Region(path);
@@ -183,7 +183,7 @@ internal sealed class PopupMenu : ContextMenuStrip
         // The offset shrinks from 4 px at 96 DPI (6 px at 144) to 0. It is subtracted from Y, so
         // the strip starts above its resting point and settles down. At progress 0.5 and 96 DPI it
         // is 2 px.
-        int rise = (int)Math.Round((1 - progress) * 4 * DeviceDpi / 96);
+        int rise = (int)Math.Round((1 - progress) * 4 * this.DeviceDpi / 96);
         Location = new Point(_restingLocation.X, _restingLocation.Y - rise);
     }
 

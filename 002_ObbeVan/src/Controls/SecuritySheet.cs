@@ -263,13 +263,13 @@ namespace ObbeVan.Controls
 
             // All sizes are logical units scaled to the control's DPI. Example: PadX 22 becomes 44
             // at 192 DPI.
-            int padX = LogicalToDeviceUnits(PadX), padY = LogicalToDeviceUnits(PadY);
+            int padX = this.LogicalToDeviceUnits(PadX), padY = this.LogicalToDeviceUnits(PadY);
             int inner = Width - padX * 2;
-            int row = LogicalToDeviceUnits(RowHeight), label = LogicalToDeviceUnits(LabelHeight);
-            int y = padY + LogicalToDeviceUnits(HeadHeight);
+            int row = this.LogicalToDeviceUnits(RowHeight), label = this.LogicalToDeviceUnits(LabelHeight);
+            int y = padY + this.LogicalToDeviceUnits(HeadHeight);
 
             using (Graphics g = CreateGraphics())
-            using (Font body = AppFonts.Create(LogicalToDeviceUnits(13)))
+            using (Font body = AppFonts.Create(this.LogicalToDeviceUnits(13)))
             {
                 // Measured with the same GDI+ MeasureString and 13-unit font that DrawWrapped
                 // draws with, so the laid-out height fits the wrapped text.
@@ -280,31 +280,31 @@ namespace ObbeVan.Controls
                 {
                     if (!field.Visible) return;
                     _labels.Add((caption, new RectangleF(padX, y, inner, label)));
-                    y += label + LogicalToDeviceUnits(6);
+                    y += label + this.LogicalToDeviceUnits(6);
                     field.SetBounds(padX, y, inner, row);
-                    y += row + LogicalToDeviceUnits(16);
+                    y += row + this.LogicalToDeviceUnits(16);
                 }
                 // The caption list is rebuilt on every layout, so a field hidden since the last
                 // one loses its caption.
                 _labels.Clear();
                 _subtitleBounds = new RectangleF(padX, y, inner, Wrapped(Subtitle, inner));
-                y += (int)_subtitleBounds.Height + LogicalToDeviceUnits(22);
+                y += (int)_subtitleBounds.Height + this.LogicalToDeviceUnits(22);
                 _lineBounds = RectangleF.Empty;
                 _deleteBounds = RectangleF.Empty;
 
                 if (_page == Page.Overview)
                 {
                     // Pulls the divider 4 units closer to the subtitle than the usual 22-unit gap.
-                    y -= LogicalToDeviceUnits(4);
+                    y -= this.LogicalToDeviceUnits(4);
                     // Keeps the divider at least one device pixel tall at any scale.
-                    _lineBounds = new RectangleF(padX, y, inner, Math.Max(1, LogicalToDeviceUnits(1)));
-                    y += LogicalToDeviceUnits(18);
+                    _lineBounds = new RectangleF(padX, y, inner, Math.Max(1, this.LogicalToDeviceUnits(1)));
+                    y += this.LogicalToDeviceUnits(18);
 
-                    int manageWide = LogicalToDeviceUnits(ManageWidth);
-                    int textWidth = inner - manageWide - LogicalToDeviceUnits(16);
+                    int manageWide = this.LogicalToDeviceUnits(ManageWidth);
+                    int textWidth = inner - manageWide - this.LogicalToDeviceUnits(16);
                     int rowTop = y;
-                    _rowTitleBounds = new RectangleF(padX, y, textWidth, LogicalToDeviceUnits(22));
-                    y += LogicalToDeviceUnits(22) + LogicalToDeviceUnits(4);
+                    _rowTitleBounds = new RectangleF(padX, y, textWidth, this.LogicalToDeviceUnits(22));
+                    y += this.LogicalToDeviceUnits(22) + this.LogicalToDeviceUnits(4);
                     _rowStatusBounds = new RectangleF(padX, y, textWidth, Wrapped(PasswordStatus, textWidth));
                     y += (int)_rowStatusBounds.Height;
                     // The row is at least as tall as the button, and the button is centred in it.
@@ -316,13 +316,13 @@ namespace ObbeVan.Controls
 
                     if (AppPassword.IsSet)
                     {
-                        y += LogicalToDeviceUnits(16);
-                        using (Font small = AppFonts.CreateMedium(LogicalToDeviceUnits(13)))
+                        y += this.LogicalToDeviceUnits(16);
+                        using (Font small = AppFonts.CreateMedium(this.LogicalToDeviceUnits(13)))
                         {
                             SizeF deleteSize = PopupTheme.MeasureText(g, "Delete password", small);
-                            _deleteBounds = new RectangleF(padX, y, deleteSize.Width, LogicalToDeviceUnits(20));
+                            _deleteBounds = new RectangleF(padX, y, deleteSize.Width, this.LogicalToDeviceUnits(20));
                         }
-                        y += LogicalToDeviceUnits(20);
+                        y += this.LogicalToDeviceUnits(20);
                     }
                 }
                 else
@@ -333,12 +333,12 @@ namespace ObbeVan.Controls
                     Field(_repeat, "Repeat new password");
                     // Together with the last field's trailing 16, this leaves a 22-unit gap above
                     // the buttons.
-                    y += LogicalToDeviceUnits(6);
+                    y += this.LogicalToDeviceUnits(6);
                     if (_cancel.Visible)
                     {
                         // Cancel gets the rounded-down half and Save gets the rest. Example: inner
                         // 301, gap 10 gives half 145, with Save at 146.
-                        int gap = LogicalToDeviceUnits(10), half = (inner - gap) / 2;
+                        int gap = this.LogicalToDeviceUnits(10), half = (inner - gap) / 2;
                         _cancel.SetFaceBounds(new Rectangle(padX, y, half, row));
                         _primary.SetFaceBounds(new Rectangle(padX + half + gap, y, inner - half - gap, row));
                     }
@@ -349,7 +349,7 @@ namespace ObbeVan.Controls
                 _messageBounds = RectangleF.Empty;
                 if (_message.Length > 0)
                 {
-                    y += LogicalToDeviceUnits(14);
+                    y += this.LogicalToDeviceUnits(14);
                     _messageBounds = new RectangleF(padX, y, inner, Wrapped(_message, inner));
                 }
             }
@@ -400,11 +400,11 @@ namespace ObbeVan.Controls
             Graphics g = e.Graphics;
             SharpPaint.Prepare(g);
             g.Clear(PopupTheme.Card);
-            int padX = LogicalToDeviceUnits(PadX), padY = LogicalToDeviceUnits(PadY);
+            int padX = this.LogicalToDeviceUnits(PadX), padY = this.LogicalToDeviceUnits(PadY);
 
-            using (Font titleFont = AppFonts.CreateMedium(LogicalToDeviceUnits(15)))
+            using (Font titleFont = AppFonts.CreateMedium(this.LogicalToDeviceUnits(15)))
                 PopupTheme.DrawText(g, Title, titleFont, PopupTheme.Text,
-                    new RectangleF(padX, padY, CloseBounds.Left - padX, LogicalToDeviceUnits(HeadHeight)),
+                    new RectangleF(padX, padY, CloseBounds.Left - padX, this.LogicalToDeviceUnits(HeadHeight)),
                     StringAlignment.Near, StringAlignment.Center, true);
             Rectangle close = CloseBounds;
             float hover = _closeHover.Value;
@@ -416,13 +416,13 @@ namespace ObbeVan.Controls
             }
             // The stroke scales with DPI, but never below 1.2. Example: 144 DPI gives 1.6 × 1.5 =
             // 2.4.
-            PopupTheme.DrawCross(g, close, LogicalToDeviceUnits(10), Math.Max(1.2f, 1.6f * DeviceDpi / 96f),
+            PopupTheme.DrawCross(g, close, this.LogicalToDeviceUnits(10), Math.Max(1.2f, 1.6f * this.DeviceDpi / 96f),
                 PopupTheme.Blend(PopupTheme.Muted, PopupTheme.Text, hover));
 
-            using (Font body = AppFonts.Create(LogicalToDeviceUnits(13)))
+            using (Font body = AppFonts.Create(this.LogicalToDeviceUnits(13)))
             {
                 DrawWrapped(g, Subtitle, body, PopupTheme.Muted, _subtitleBounds);
-                using (Font small = AppFonts.CreateMedium(LogicalToDeviceUnits(12)))
+                using (Font small = AppFonts.CreateMedium(this.LogicalToDeviceUnits(12)))
                     foreach ((string text, RectangleF bounds) in _labels)
                         PopupTheme.DrawText(g, text, small, PopupTheme.Muted, bounds,
                             StringAlignment.Near, StringAlignment.Center, true);
@@ -431,13 +431,13 @@ namespace ObbeVan.Controls
                 {
                     using (var line = new SolidBrush(PopupTheme.Line))
                         g.FillRectangle(line, _lineBounds);
-                    using (Font title = AppFonts.CreateMedium(LogicalToDeviceUnits(15)))
+                    using (Font title = AppFonts.CreateMedium(this.LogicalToDeviceUnits(15)))
                         PopupTheme.DrawText(g, "Password", title, PopupTheme.Text, _rowTitleBounds,
                             StringAlignment.Near, StringAlignment.Center, true);
                     DrawWrapped(g, PasswordStatus, body, PopupTheme.Muted, _rowStatusBounds);
                     if (!_deleteBounds.IsEmpty)
                     {
-                        using (Font small = AppFonts.CreateMedium(LogicalToDeviceUnits(13)))
+                        using (Font small = AppFonts.CreateMedium(this.LogicalToDeviceUnits(13)))
                         {
                             PopupTheme.DrawText(g, "Delete password", small, PopupTheme.Danger, _deleteBounds,
                                 StringAlignment.Near, StringAlignment.Center, false);
@@ -446,7 +446,7 @@ namespace ObbeVan.Controls
                             // so it is invisible when not hovered.
                             float lineY = _deleteBounds.Top + _deleteBounds.Height / 2f + small.GetHeight(g) / 2f;
                             using (var pen = new Pen(PopupTheme.WithAlpha(PopupTheme.Danger, _deleteHover.Value),
-                                Math.Max(1, LogicalToDeviceUnits(1))))
+                                Math.Max(1, this.LogicalToDeviceUnits(1))))
                                 g.DrawLine(pen, _deleteBounds.Left, lineY, _deleteBounds.Right, lineY);
                         }
                     }
@@ -473,7 +473,7 @@ namespace ObbeVan.Controls
         {
             // A HeadHeight square in the top-right corner inside the padding. The title is clipped
             // to its left edge.
-            get { int size = LogicalToDeviceUnits(HeadHeight); return new Rectangle(Width - LogicalToDeviceUnits(PadX) - size, LogicalToDeviceUnits(PadY), size, size); }
+            get { int size = this.LogicalToDeviceUnits(HeadHeight); return new Rectangle(Width - this.LogicalToDeviceUnits(PadX) - size, this.LogicalToDeviceUnits(PadY), size, size); }
         }
     }
 }

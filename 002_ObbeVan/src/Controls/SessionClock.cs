@@ -149,7 +149,7 @@ internal sealed class SessionClock : Control
 
         // The shadow room is taken off both sides. For example, a 236-pixel square at 96 DPI
         // leaves a 212-pixel dial.
-        var size = Math.Min(Width, Height) - (2 * LogicalToDeviceUnits(ShadowRoom));
+        var size = Math.Min(Width, Height) - (2 * this.LogicalToDeviceUnits(ShadowRoom));
         // Below 8 pixels there is no room for the ring and face, so only the background is
         // cleared.
         if (size < 8)
@@ -165,7 +165,7 @@ internal sealed class SessionClock : Control
         var radius = 90 * unit;
         // The stroke follows DPI only, not dial size, so a larger control gets a ring that is
         // thinner relative to its face.
-        var thickness = RingThickness * DeviceDpi / 96f;
+        var thickness = RingThickness * this.DeviceDpi / 96f;
         var ring = new RectangleF(cx - radius, cy - radius, radius * 2f, radius * 2f);
 
         // A zero total yields an empty ring rather than a division by zero. For example, 15 of 60
@@ -179,7 +179,7 @@ internal sealed class SessionClock : Control
 
         DrawRings(g, ring, thickness, fraction);
 
-        var faceInset = LogicalToDeviceUnits(14);
+        var faceInset = this.LogicalToDeviceUnits(14);
         var face = new RectangleF(cx - (size / 2f) + faceInset, cy - (size / 2f) + faceInset, size - (faceInset * 2), size - (faceInset * 2));
         DrawFace(g, face);
 
@@ -187,7 +187,7 @@ internal sealed class SessionClock : Control
         {
             case Face.DailyLimit:
                 // the caption speaks the signal; the numbers always say where the day stands
-                DrawDigits(g, cx, DrawStatusWord(g, StatusWord, cx, cy, LogicalToDeviceUnits(26)));
+                DrawDigits(g, cx, DrawStatusWord(g, StatusWord, cx, cy, this.LogicalToDeviceUnits(26)));
                 break;
 
             case Face.AllDay:
@@ -204,40 +204,40 @@ internal sealed class SessionClock : Control
     {
         var time = $"{FormatTime(_blockStart)} – {FormatTime(_blockEnd)}";
 
-        using var clock = AppFonts.CreateMedium(LogicalToDeviceUnits(20));
+        using var clock = AppFonts.CreateMedium(this.LogicalToDeviceUnits(20));
         // In a block, and whenever stopped, the status word sits above the time range. Otherwise
         // the face shows the wait for the next start.
         if (_inBlock || _status == ClockStatus.Stopped)
         {
             // the caption owns the live signal; the range stays on the clock
-            DrawLine(g, time, clock, PopupTheme.Text, cx, DrawStatusWord(g, StatusWord, cx, cy, LogicalToDeviceUnits(22)), width);
+            DrawLine(g, time, clock, PopupTheme.Text, cx, DrawStatusWord(g, StatusWord, cx, cy, this.LogicalToDeviceUnits(22)), width);
             return;
         }
 
         if (_nextStart is { } next)
         {
-            DrawSpaced(g, "NEXT SESSION IN", PopupTheme.Muted, cx, cy - LogicalToDeviceUnits(36));
-            using var wait = AppFonts.CreateMedium(LogicalToDeviceUnits(17));
-            DrawLine(g, _countdown, wait, PopupTheme.Text, cx, cy - LogicalToDeviceUnits(6), width);
-            using var target = AppFonts.Create(LogicalToDeviceUnits(13));
+            DrawSpaced(g, "NEXT SESSION IN", PopupTheme.Muted, cx, cy - this.LogicalToDeviceUnits(36));
+            using var wait = AppFonts.CreateMedium(this.LogicalToDeviceUnits(17));
+            DrawLine(g, _countdown, wait, PopupTheme.Text, cx, cy - this.LogicalToDeviceUnits(6), width);
+            using var target = AppFonts.Create(this.LogicalToDeviceUnits(13));
             // The invariant culture keeps day and month names in English whatever the user's
             // locale.
             var starts = next.ToString("ddd d MMM", System.Globalization.CultureInfo.InvariantCulture) + " " + time;
-            DrawLine(g, starts, target, PopupTheme.Text, cx, cy + LogicalToDeviceUnits(22), width);
+            DrawLine(g, starts, target, PopupTheme.Text, cx, cy + this.LogicalToDeviceUnits(22), width);
         }
         else
         {
-            DrawLine(g, time, clock, PopupTheme.Text, cx, cy - LogicalToDeviceUnits(10), width);
-            using var none = AppFonts.Create(LogicalToDeviceUnits(12));
-            DrawLine(g, "No upcoming session", none, PopupTheme.Muted, cx, cy + LogicalToDeviceUnits(16), width);
+            DrawLine(g, time, clock, PopupTheme.Text, cx, cy - this.LogicalToDeviceUnits(10), width);
+            using var none = AppFonts.Create(this.LogicalToDeviceUnits(12));
+            DrawLine(g, "No upcoming session", none, PopupTheme.Muted, cx, cy + this.LogicalToDeviceUnits(16), width);
         }
     }
 
     private void DrawAllDay(Graphics g, float cx, float cy, float width)
     {
         // The fallback caption appears only when the status maps to no word.
-        var baseline = DrawStatusWord(g, StatusWord ?? "FOCUS SESSION", cx, cy, LogicalToDeviceUnits(22));
-        using var all = AppFonts.CreateMedium(LogicalToDeviceUnits(18));
+        var baseline = DrawStatusWord(g, StatusWord ?? "FOCUS SESSION", cx, cy, this.LogicalToDeviceUnits(22));
+        using var all = AppFonts.CreateMedium(this.LogicalToDeviceUnits(18));
         DrawLine(g, "Active All Day", all, PopupTheme.Text, cx, baseline, width);
     }
 
@@ -253,7 +253,7 @@ internal sealed class SessionClock : Control
         }
 
         DrawSpaced(g, word, CaptionColor, cx, cy - above);
-        return cy + LogicalToDeviceUnits(10);
+        return cy + this.LogicalToDeviceUnits(10);
     }
 
     private static void DrawLine(Graphics g, string text, Font font, Color color, float cx, float centerY, float width)
@@ -291,7 +291,7 @@ internal sealed class SessionClock : Control
     /* The ring is traced as a filled band rather than a stroked arc. A soft shadow is laid under the whole track and under the filled stretch, then the track and the filled arc are filled in the current ring colour. */
     private void DrawRings(Graphics g, RectangleF ring, float thickness, float fraction)
     {
-        var dpi = DeviceDpi / 96f;
+        var dpi = this.DeviceDpi / 96f;
         var core = RingColor;
         /* The unfilled track is the ring colour at the soft orange's alpha. */
         var track = Color.FromArgb(PopupTheme.OrangeSoft.A, core);
@@ -413,7 +413,7 @@ internal sealed class SessionClock : Control
             return;
         }
 
-        var dpi = DeviceDpi / 96f;
+        var dpi = this.DeviceDpi / 96f;
         var radius = face.Width / 2f;
         PopupTheme.DrawInsetShadow(g, face, radius, 3 * dpi, 8 * dpi, 0.35f);
     }
@@ -423,7 +423,7 @@ internal sealed class SessionClock : Control
     {
         var text = FormatRemaining(_remaining);
 
-        using var font = AppFonts.CreateMedium(LogicalToDeviceUnits(26));
+        using var font = AppFonts.CreateMedium(this.LogicalToDeviceUnits(26));
         var digit = PopupTheme.MeasureText(g, "0", font).Width;
         var gap = 0.01f * font.Size;
         var width = 0f;
@@ -446,7 +446,7 @@ internal sealed class SessionClock : Control
     /* Letter spacing: each letter is drawn on its own with its advance plus a gap. */
     private void DrawSpaced(Graphics g, string text, Color color, float cx, float top)
     {
-        using var font = AppFonts.Create(LogicalToDeviceUnits(11));
+        using var font = AppFonts.Create(this.LogicalToDeviceUnits(11));
         var gap = 0.08f * font.Size;
         var advances = text.Select(c => PopupTheme.MeasureText(g, c.ToString(), font).Width).ToArray();
         // Gaps fall only between letters, so the run is centred on its ink.

@@ -83,7 +83,7 @@ internal sealed class SheetCurtain : Control
         var t = _progress.Value;
         // The sheet starts 12 logical pixels low and rises into place. At 96 DPI and t = 0.5 it
         // sits 6 pixels down.
-        var lift = (int)Math.Round((1f - t) * 12f * DeviceDpi / 96f);
+        var lift = (int)Math.Round((1f - t) * 12f * this.DeviceDpi / 96f);
         using var attributes = new System.Drawing.Imaging.ImageAttributes();
         // Matrix33 scales alpha, so the sheet fades in as progress rises.
         attributes.SetColorMatrix(new System.Drawing.Imaging.ColorMatrix { Matrix33 = t });

@@ -64,7 +64,7 @@ internal static class AccountProfile
     {
         // Example: "  ada  de vries " gives ["ada", "de", "vries"], which becomes "AV". Middle
         // words are skipped, and a single word gives one letter.
-        var parts = name.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var parts = name.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 
         var initials = parts.Length switch
         {

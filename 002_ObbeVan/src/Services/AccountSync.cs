@@ -319,7 +319,7 @@ internal sealed partial class AccountSync {
         {
             // At most 200 characters of the error body go into the message.
             var snippet = content.Length > 200 ? content[..200] : content;
-            throw new HttpRequestException($"Supabase antwoordde {(int)response.StatusCode} op {method} sync_state: {snippet}", null, response.StatusCode);
+            throw new HttpRequestException($"Supabase antwoordde {(int)response.StatusCode} op {method} sync_state: {snippet}");
         }
 
         // A blank body, 204 or a body that is not an array all give an empty array. Callers read

@@ -167,10 +167,10 @@ internal sealed class AppUpdater
                 }
                 Save(latest);
                 Available = latest;
-                await using (var source = await Http.GetStreamAsync(WebsiteUri(ZipPath)))
-                await using (var target = File.Create(zip))
+                using (var source = await Http.GetStreamAsync(WebsiteUri(ZipPath)))
+                using (var target = File.Create(zip))
                     await source.CopyToAsync(target);
-                await using (var stream = File.OpenRead(zip))
+                using (var stream = File.OpenRead(zip))
                 {
                     // ToHexString yields uppercase hex, so the comparison ignores case.
                     var hash = Convert.ToHexString(await SHA256.HashDataAsync(stream));

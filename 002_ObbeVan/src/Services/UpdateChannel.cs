@@ -1,0 +1,7 @@
+namespace ObbeVan.Services;
+
+internal enum UpdateChannel
+{
+    Stable,
+    Beta,
+}
