@@ -13,6 +13,9 @@ internal sealed class UnderlineTextBox : Control
     {
         SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint |
                  ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
+        // As in FieldBox, the wrapper is no tab stop of its own: keyboard focus belongs to the text box.
+        SetStyle(ControlStyles.Selectable, false);
+        TabStop = false;
         // The underline follows the inner box's focus.
         _box.GotFocus += (_, _) => Invalidate();
         _box.LostFocus += (_, _) => Invalidate();
