@@ -1,8 +1,82 @@
+using System.ComponentModel;
+using System.Diagnostics;
+
 namespace ObbeVan.Services;
 
+/// <summary>
+/// While a session asks for it, closes the browsers the extension can not follow. The filter works
+/// in Chrome, Edge and Brave (and Chromium), where BrowserExtension registers its host; any other
+/// browser would be a way around it.
+/// </summary>
 internal sealed class BrowserGuard
 {
+    private const int ScanIntervalMs = 1000;
+
+    // Process names without the extension, as the process table gives them.
+    private static readonly HashSet<string> Unsupported = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "firefox", "opera", "vivaldi", "iexplore", "waterfox", "librewolf", "palemoon", "seamonkey", "floorp", "maxthon"
+    };
+
+    // Processes that could not be closed; each failure is logged once.
+    private readonly HashSet<uint> _unkillable = [];
+    private readonly System.Threading.Timer _timer;
+    private volatile bool _on;
+
     public static BrowserGuard Instance { get; } = new();
 
-    public void Apply(bool on) => throw new NotImplementedException("The session enforces its blocks: processes, guards, the extension's pipe, the old content filter's clean-up");
+    private BrowserGuard() => _timer = new System.Threading.Timer(_ => Scan());
+
+    /// <summary>Passing the current state again does nothing.</summary>
+    public void Apply(bool on)
+    {
+        if (on == _on) return;
+        _on = on;
+        // The first scan runs at once.
+        _timer.Change(on ? 0 : Timeout.Infinite, ScanIntervalMs);
+        Log.Info(on
+            ? "Niet-ondersteunde browsers worden gesloten tijdens de sessie."
+            : "Niet-ondersteunde browsers zijn weer toegestaan.");
+    }
+
+    private void Scan()
+    {
+        // A tick that comes while the previous scan still runs is skipped.
+        if (!Monitor.TryEnter(_unkillable)) return;
+        try
+        {
+            if (!_on) return;
+            var running = new HashSet<uint>();
+            foreach (var (id, name) in ProcessTable.RunningProcesses())
+            {
+                running.Add(id);
+                if (Unsupported.Contains(name)) Close(id, name);
+            }
+
+            // When an id is reused, a failure to close the new process is logged again.
+            _unkillable.IntersectWith(running);
+        }
+        finally
+        {
+            Monitor.Exit(_unkillable);
+        }
+    }
+
+    private void Close(uint id, string name)
+    {
+        try
+        {
+            using var process = Process.GetProcessById((int)id);
+            process.Kill();
+            Log.Info($"Niet-ondersteunde browser gesloten: {name}.exe (pid {id}).");
+        }
+        catch (Exception error) when (error is ArgumentException or InvalidOperationException)
+        {
+            // Already gone.
+        }
+        catch (Exception error) when (error is Win32Exception or NotSupportedException)
+        {
+            if (_unkillable.Add(id)) Log.Info($"Kon browser {name}.exe (pid {id}) niet sluiten: {error.Message}");
+        }
+    }
 }

@@ -177,7 +177,8 @@ internal sealed class UninstallBlocker : IDisposable
         var path = ProcessTable.ExecutablePathOf(id);
         // Programs in the Windows folder are never matched by an uninstall entry, only by name or
         // as msiexec.
-        if (path is null || path.StartsWith(_windowsFolder, StringComparison.OrdinalIgnoreCase)
+        // Mono has no Windows folder and gives an empty path, which every path starts with.
+        if (path is null || (_windowsFolder.Length > 0 && path.StartsWith(_windowsFolder, StringComparison.OrdinalIgnoreCase))
             || !_registered.TryGetValue(path, out var arguments))
             return false;
         // An entry without arguments makes every start of that program count, whatever its command
