@@ -52,7 +52,7 @@ public sealed class NativeHostTests
         Assert.True(host.WaitForExit(10000), "the host kept running after a bad header");
     }
 
-    private static async Task WriteFrameAsync(Process host, string json)
+    internal static async Task WriteFrameAsync(Process host, string json)
     {
         var body = Encoding.UTF8.GetBytes(json);
         var header = new byte[4];
@@ -63,7 +63,7 @@ public sealed class NativeHostTests
         await stdin.FlushAsync();
     }
 
-    private static async Task<string> ReadFrameAsync(Process host)
+    internal static async Task<string> ReadFrameAsync(Process host)
     {
         var stdout = host.StandardOutput.BaseStream;
         var header = new byte[4];

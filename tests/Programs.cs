@@ -21,6 +21,19 @@ internal static class Programs
         RedirectStandardOutput = true,
     })!);
 
+    // A copy of bash under the given file name that waits, run with the given arguments after its
+    // own, so the process table shows that name (without .exe) and that command line.
+    public static Started StartAs(string fileName, string arguments = "")
+    {
+        string path = Path.Combine(Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "programs")).FullName, fileName);
+        if (!File.Exists(path)) File.Copy("/bin/bash", path);
+        return new(Process.Start(new ProcessStartInfo(path, "-c \"read -t 60\" " + Path.GetFileNameWithoutExtension(fileName) + " " + arguments)
+        {
+            UseShellExecute = false,
+            RedirectStandardInput = true,
+        })!);
+    }
+
     public static NamedPipeServerStream ServePipe() =>
         new(ExtensionPipe.Name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 }

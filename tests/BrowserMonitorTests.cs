@@ -1,0 +1,37 @@
+using System.Text.Json.Nodes;
+using ObbeVan.Services;
+using Xunit;
+
+namespace ObbeVan.Tests;
+
+// The app's half of the extension's pipe, with the real ObbeVan.NativeHost in between and the test playing Chrome.
+public sealed class BrowserMonitorTests
+{
+    [Fact]
+    public async Task TheExtensionLearnsTheBlockedSitesAndTellsWhichSitesAreOpen()
+    {
+        BrowserMonitor.Instance.Apply(["reddit.com"]);
+        BrowserMonitor.Instance.Start();
+        try
+        {
+            using var started = Programs.StartHost();
+            var host = started.Process;
+            // The host connects by itself; the first message Chrome gets is the app's state.
+            var state = JsonNode.Parse(await NativeHostTests.ReadFrameAsync(host))!;
+            Assert.Equal("state", (string?)state["type"]);
+            Assert.True((bool)state["connected"]!);
+            Assert.Equal("reddit.com", (string?)state["blocked"]![0]);
+
+            await NativeHostTests.WriteFrameAsync(host, "{\"type\":\"open\",\"urls\":[\"https://www.youtube.com/watch?v=1\"]}");
+            var until = DateTime.Now.AddSeconds(10);
+            while (!BrowserMonitor.Instance.IsOpen("youtube.com") && DateTime.Now < until) await Task.Delay(100);
+            Assert.True(BrowserMonitor.Instance.IsOpen("youtube.com"));
+            Assert.False(BrowserMonitor.Instance.IsOpen("reddit.com"));
+        }
+        finally
+        {
+            BrowserMonitor.Instance.Stop();
+            BrowserMonitor.Instance.Apply([]);
+        }
+    }
+}
