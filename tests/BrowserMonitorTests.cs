@@ -8,7 +8,7 @@ namespace ObbeVan.Tests;
 public sealed class BrowserMonitorTests
 {
     [Fact]
-    public async Task TheExtensionLearnsTheBlockedSitesAndTellsWhichSitesAreOpen()
+    public async Task TheExtensionLearnsTheBlockedSitesAndElementChoicesAndTellsWhichSitesAreOpen()
     {
         BrowserMonitor.Instance.Apply(["reddit.com"]);
         BrowserMonitor.Instance.Start();
@@ -27,9 +27,15 @@ public sealed class BrowserMonitorTests
             while (!BrowserMonitor.Instance.IsOpen("youtube.com") && DateTime.Now < until) await Task.Delay(100);
             Assert.True(BrowserMonitor.Instance.IsOpen("youtube.com"));
             Assert.False(BrowserMonitor.Instance.IsOpen("reddit.com"));
+
+            // A choice saved on the Element Blocker tab reaches the extension at once.
+            ShortFormFilter.Update(new ElementBlockerChoice(true, false, false, false, false, false, false, false, false));
+            var changed = JsonNode.Parse(await NativeHostTests.ReadFrameAsync(host))!;
+            Assert.True((bool)changed["elementBlocker"]!["youtubeShorts"]!);
         }
         finally
         {
+            ShortFormFilter.Update(new ElementBlockerChoice(false, false, false, false, false, false, false, false, false));
             BrowserMonitor.Instance.Stop();
             BrowserMonitor.Instance.Apply([]);
         }
