@@ -21,12 +21,14 @@ public sealed class NativeHostTests
         var fromHost = new StreamReader(app, Encoding.UTF8);
         var toHost = new StreamWriter(app, new UTF8Encoding(false)) { AutoFlush = true };
 
+        // The app's line first: once Chrome has it, the host holds the pipe, and Chrome's message is not answered
+        // offline because the host had not finished connecting.
+        await toHost.WriteLineAsync("{\"type\":\"state\",\"connected\":true,\"active\":true}");
+        Assert.Equal("{\"type\":\"state\",\"connected\":true,\"active\":true}", await ReadFrameAsync(host));
+
         await WriteFrameAsync(host, "{\"type\":\"open\",\n\"url\":\"https://example.com/\"}");
         Assert.Equal("{\"type\":\"open\", \"url\":\"https://example.com/\"}",
             await fromHost.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)));
-
-        await toHost.WriteLineAsync("{\"type\":\"state\",\"connected\":true,\"active\":true}");
-        Assert.Equal("{\"type\":\"state\",\"connected\":true,\"active\":true}", await ReadFrameAsync(host));
     }
 
     [Fact]
