@@ -17,8 +17,6 @@ using RealtimeChannel = Supabase.Realtime.RealtimeChannel;
 /// site list is merged against the list that was last agreed with the account, so sites added or removed on either side
 /// are both kept.
 internal sealed partial class AccountSync {
-    public static AccountSync Instance { get; } = new();
-
     /// How often the account is checked while no realtime channel is listening.
     private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(30);
 
@@ -36,6 +34,10 @@ internal sealed partial class AccountSync {
     /// One shared client for all requests. A request over 20 seconds fails with a timeout.
     /// </summary>
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
+
+    // After the static fields above: the instance's timers read PollInterval, which is still zero before its
+    // initializer has run.
+    public static AccountSync Instance { get; } = new();
 
     private readonly System.Windows.Forms.Timer _pollTimer = new() { Interval = (int)PollInterval.TotalMilliseconds };
     /// <summary>
