@@ -102,7 +102,7 @@ internal sealed class AccountForm : Form
         var url = AppConfig.WebsiteUrl;
         // WebsiteUrl may be null; the links are hidden in that case. UseShellExecute is needed so
         // the address opens in the default browser instead of being started as a program.
-        if (url is not null) Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+        if (url is not null) Process.StartShell(new ProcessStartInfo(url) { UseShellExecute = true });
     }
 
     /// <summary>Link the user can use to go to the website to take out or manage their subscription.</summary>

@@ -305,7 +305,7 @@ internal sealed class Account
 
             // UseShellExecute is required to open a URL in the default browser. Without a handler,
             // Process.Start throws Win32Exception, which is caught below.
-            Process.Start(new ProcessStartInfo(state.Uri.ToString()) { UseShellExecute = true });
+            Process.StartShell(new ProcessStartInfo(state.Uri.ToString()) { UseShellExecute = true });
             Log.Info("Inloggen met Google gestart in de browser.");
 
             // Bounded, so a browser that never comes back does not keep this

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 
@@ -47,6 +48,18 @@ internal static class MonoCompat
             using var derive = new Rfc2898DeriveBytes(password, salt, iterations, hashAlgorithm);
             return derive.GetBytes(outputLength);
         }
+    }
+
+    extension(Process)
+    {
+        /// <summary>
+        /// Opens a link in the default browser. Mono 6.8 finds xdg-open for a shell-executed link but never starts
+        /// it, so there the link is handed to xdg-open itself.
+        /// </summary>
+        public static Process? StartShell(ProcessStartInfo info) =>
+            OperatingSystem.IsWindows() || !info.UseShellExecute
+                ? Process.Start(info)
+                : Process.Start(new ProcessStartInfo("xdg-open", "\"" + info.FileName + "\"") { UseShellExecute = false });
     }
 
     extension(Path)
