@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Reflection;
+using ObbeVan.Services;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -34,6 +35,24 @@ internal static class Programs
         })!);
     }
 
+    // The Supabase stand-in on the port appsettings.json names, as the README starts it, but with a service key
+    // of the test's own: only that lets a test write a subscription. Returns once it listens.
+    public static Started StartStandIn(string serviceKey)
+    {
+        var server = Path.Combine(Output, "..", "stubs", "SupabaseService", "server.py");
+        var process = Process.Start(new ProcessStartInfo("python3", $"\"{server}\" --port {new Uri(AppConfig.Supabase!.Url).Port} --service-key {serviceKey}")
+        {
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        })!;
+        process.ErrorDataReceived += delegate { };
+        process.BeginErrorReadLine();
+        var started = new Started(process);
+        if (process.StandardOutput.ReadLine() is null) throw new InvalidOperationException("The Supabase stand-in did not start.");
+        return started;
+    }
+
     public static NamedPipeServerStream ServePipe() =>
         new(ExtensionPipe.Name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 }
@@ -46,6 +65,7 @@ internal sealed class Started(Process process) : IDisposable
     public void Dispose()
     {
         if (!Process.HasExited) Process.Kill();
+        Process.WaitForExit();
         Process.Dispose();
     }
 }

@@ -22,6 +22,8 @@ public sealed class SessionTests
         var changes = 0;
         EventHandler changed = (_, _) => changes++;
         session.Changed += changed;
+        // Counted from here: another test may have paused today already.
+        var pauses = DailyPauses.Instance.Count;
         try
         {
             session.Start();
@@ -32,7 +34,7 @@ public sealed class SessionTests
             Assert.Equal("Werk", session.ProfileName);
             Assert.False(session.IsBlocking || session.IsPaused || session.TracksDailyLimit);
             Assert.Equal(0, changes);
-            Assert.Equal(0, DailyPauses.Instance.Count);
+            Assert.Equal(pauses, DailyPauses.Instance.Count);
             Assert.False(ProfileStore.IsStopped);
         }
         finally
