@@ -30,7 +30,8 @@ internal sealed class ExtensionStatusServer
         {
             _listener.Start();
         }
-        catch (HttpListenerException e)
+        // Mono reports a port another program holds with a SocketException.
+        catch (Exception e) when (e is HttpListenerException or System.Net.Sockets.SocketException)
         {
             // Account tells the user when Google sign-in is tried.
             Log.Info("Poort 18492 is bezet, inloggen met Google werkt niet: " + e.Message);
