@@ -37,10 +37,11 @@ internal static class Programs
 
     // The Supabase stand-in on the port appsettings.json names, as the README starts it, but with a service key
     // of the test's own: only that lets a test write a subscription. Returns once it listens.
-    public static Started StartStandIn(string serviceKey)
+    public static Started StartStandIn(string serviceKey, string? downloads = null)
     {
         var server = Path.Combine(Output, "..", "stubs", "SupabaseService", "server.py");
-        var process = Process.Start(new ProcessStartInfo("python3", $"\"{server}\" --port {new Uri(AppConfig.Supabase!.Url).Port} --service-key {serviceKey}")
+        var serves = downloads is null ? "" : $" --downloads \"{downloads}\"";
+        var process = Process.Start(new ProcessStartInfo("python3", $"\"{server}\" --port {new Uri(AppConfig.Supabase!.Url).Port} --service-key {serviceKey}{serves}")
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,

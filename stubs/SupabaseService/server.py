@@ -7,7 +7,9 @@ not a rebuild. It offers what the app's client replacement (stubs/Supabase) and 
 - the tables sync_state and subscriptions under /rest/v1/, PostgREST style: `eq.` filters, `select`,
   `Prefer: return=representation` and `resolution=ignore-duplicates` / `merge-duplicates`; each user
   reaches only their own row; sync_state's `sites_changed_at` is set here whenever `sites` changes;
-- change notices: GET /realtime/v1/changes streams one JSON line per change of the caller's rows.
+- change notices: GET /realtime/v1/changes streams one JSON line per change of the caller's rows;
+- the website's /downloads/ (update manifests and zips), served from the folder given with --downloads;
+  404 where nothing is published.
 
 Billing answers unpaid: subscriptions is written only with the service key given at start (--service-key),
 which only the tests pass. Sessions and rows live in memory and are gone when the stand-in stops.
@@ -32,6 +34,7 @@ with open(os.path.join(os.path.dirname(os.path.abspath(__file__)), "users.json")
 
 LIFETIME = 3600
 SERVICE_KEY = None
+DOWNLOADS = None
 DEFAULTS = {
     "sync_state": {"status": "stopped", "pause_ends_at": None, "youtube_shorts": False, "instagram_reels": False,
                    "facebook_reels": False, "snapchat_spotlight": False, "snapchat_stories": False, "sites": [],
@@ -105,6 +108,8 @@ class Handler(BaseHTTPRequestHandler):
         path = url.path.rstrip("/")
         if (method, path) == ("GET", "/realtime/v1/changes"):
             return self.stream()
+        if method == "GET" and path.startswith("/downloads/"):
+            return self.download(path[len("/downloads/"):])
         routes = {
             ("POST", "/auth/v1/token"): self.token,
             ("POST", "/auth/v1/logout"): self.logout,
@@ -129,6 +134,13 @@ class Handler(BaseHTTPRequestHandler):
             self.send_header(*header)
         self.end_headers()
         self.wfile.write(body)
+
+    def download(self, name):
+        file = os.path.join(DOWNLOADS, name) if DOWNLOADS and "/" not in name else None
+        if file is None or not os.path.isfile(file):
+            return self.send(404, {"message": "not found"})
+        with open(file, "rb") as f:
+            self.send(200, f.read(), "application/octet-stream")
 
     def bearer(self):
         return self.headers.get("Authorization", "").removeprefix("Bearer ")
@@ -263,8 +275,10 @@ if __name__ == "__main__":
     parser = argparse.ArgumentParser(description="Stand-in for the Supabase service ObbeVan signs in to.")
     parser.add_argument("--port", type=int, default=54321)
     parser.add_argument("--service-key", help="lets a caller holding this key write subscriptions (only tests pass one)")
+    parser.add_argument("--downloads", help="the folder the website's /downloads/ serves")
     arguments = parser.parse_args()
     SERVICE_KEY = arguments.service_key
+    DOWNLOADS = arguments.downloads
     server = ThreadingHTTPServer(("127.0.0.1", arguments.port), Handler)
     server.daemon_threads = True
     print(f"Supabase stand-in on http://127.0.0.1:{arguments.port}/", flush=True)
