@@ -165,6 +165,9 @@ internal sealed class PopupMenu : ContextMenuStrip
 
     protected override void Dispose(bool disposing)
     {
+        // The strip disposes its items first: leaving the strip, an item measures its text with
+        // the fonts released below.
+        base.Dispose(disposing);
         if (disposing)
         {
             _entrance.Dispose();
@@ -172,7 +175,6 @@ internal sealed class PopupMenu : ContextMenuStrip
             _font?.Dispose();
             _smallFont?.Dispose();
         }
-        base.Dispose(disposing);
     }
 
     private void Animate()
