@@ -1,4 +1,8 @@
+using System.Collections.Concurrent;
+using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Reflection;
+using System.Text;
 using System.Windows.Forms;
 using ObbeVan.Controls;
 using ObbeVan.Forms;
@@ -57,7 +61,7 @@ public sealed class PopupTests
         Raise(field, "Submitted", EventArgs.Empty);
         Assert.Contains("www.example.com", Urls());
         field.Value = "example.com";
-        Call(sheet.Controls.OfType<RaisedButton>().Single(), "OnClick", EventArgs.Empty);
+        Press(sheet, "Add");
         Assert.Equal("Dit webadres staat al in de webfilters.", Field(sheet, "_message"));
 
         // The remove cross at the right of the site's row.
@@ -65,52 +69,6 @@ public sealed class PopupTests
         var row = WebFilterList.CurrentUrls().ToList().IndexOf("www.example.com");
         Call(list, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, list.Width - 10, row * 40 + 20, 0));
         Assert.DoesNotContain("www.example.com", Urls());
-    }
-
-    [Fact]
-    public void TheSettingsItemRefusesAWrongPassword()
-    {
-        AppPassword.Set("abcd");
-        // An account stored on this computer makes the password required.
-        var account = ProtectedFile.PathFor("account-user.dat");
-        File.WriteAllText(account, string.Empty);
-        try
-        {
-            using var popup = Show();
-            var typed = false;
-            var refused = false;
-            using var user = new System.Windows.Forms.Timer { Interval = 100 };
-            user.Tick += (_, _) =>
-            {
-                var forms = Application.OpenForms.Cast<Form>().ToList();
-                if (forms.OfType<PasswordPromptForm>().FirstOrDefault() is not { } prompt) return;
-                if (forms.FirstOrDefault(form => form is not PasswordPromptForm and not TrayPopup) is { } message)
-                {
-                    refused = true;
-                    message.Close();
-                }
-                else if (!typed)
-                {
-                    typed = true;
-                    prompt.Controls.OfType<UnderlineTextBox>().Single().Text = "wrong";
-                    // After this tick, so the message box's own loop runs outside it.
-                    prompt.BeginInvoke(new Action(() => prompt.AcceptButton!.PerformClick()));
-                }
-                else if (refused)
-                {
-                    prompt.Close();
-                }
-            };
-            user.Start();
-            MenuItem(popup, "Settings").PerformClick();
-            Assert.True(refused);
-            Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), form => form is SystemConfigurationForm);
-        }
-        finally
-        {
-            AppPassword.Clear();
-            File.Delete(account);
-        }
     }
 
     [Fact]
@@ -130,6 +88,127 @@ public sealed class PopupTests
         var login = Find<LoginSheet>(popup);
         Assert.True(login.Visible);
         Assert.Contains("active subscription", (string)Field(login, "_message"));
+    }
+
+    // Signed in with a paid subscription, as only a test's own service key can make it: the password guards the
+    // settings and Stop, and a stopped session shows its schedule and STOPPED on the clock.
+    [Fact]
+    public void WithThePasswordSetSettingsAndStopRefuseAWrongOneAndStopShowsOnTheClock()
+    {
+        var serviceKey = Guid.NewGuid().ToString("N");
+        using var standIn = Programs.StartStandIn(serviceKey);
+        ProfileStore.Save(new ProfileFile { Selected = "Werk", Profiles = [new ProfileSettings { Name = "Werk" }] });
+        var previous = SynchronizationContext.Current;
+        using var popup = Show();
+        try
+        {
+            Wait(Account.Instance.StartAsync);
+            Raise(Find<PopupHeader>(popup), "AccountClicked", EventArgs.Empty);
+            var login = Find<LoginSheet>(popup);
+            Type(login, "ada@example.com", "ada-wachtwoord");
+            SynchronizationContext.SetSynchronizationContext(Posted);
+            Press(login, "Login");
+            Until(() => Account.Instance.HasSession);
+            using var pay = new HttpRequestMessage(HttpMethod.Post, AppConfig.Supabase!.Url + "/rest/v1/subscriptions")
+            {
+                Content = new StringContent($"{{\"user_id\":\"{Account.Instance.UserId}\",\"status\":\"active\"}}", Encoding.UTF8, "application/json"),
+            };
+            pay.Headers.Authorization = new AuthenticationHeaderValue("Bearer", serviceKey);
+            pay.Headers.TryAddWithoutValidation("Prefer", "resolution=merge-duplicates");
+            using var http = new HttpClient();
+            Wait(() => http.SendAsync(pay));
+            Wait(Subscription.Instance.CheckAsync);
+            Press(popup, "Start");
+            Assert.Equal(SessionState.Active, Session.Instance.State);
+
+            AppPassword.Set("abcd");
+            Assert.True(RefusedWrongPassword(() => MenuItem(popup, "Settings").PerformClick()));
+            Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), form => form is SystemConfigurationForm);
+            Assert.True(RefusedWrongPassword(() => Press(popup, "Stop")));
+            Assert.Equal(SessionState.Active, Session.Instance.State);
+            AppPassword.Clear();
+
+            Press(popup, "Stop");
+            var clock = Find<SessionClock>(popup);
+            Assert.Equal(ClockStatus.Stopped, Field(clock, "_status"));
+            Assert.Equal("AllDay", Field(clock, "_face").ToString());
+        }
+        finally
+        {
+            AppPassword.Clear();
+            Wait(Account.Instance.SignOutAsync);
+            Wait(Subscription.Instance.CheckAsync);
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
+    }
+
+    // Does what brings the password prompt, types a wrong password and cancels the prompt once it was refused.
+    private static bool RefusedWrongPassword(Action act)
+    {
+        var typed = false;
+        var refused = false;
+        using var user = new System.Windows.Forms.Timer { Interval = 100 };
+        user.Tick += (_, _) =>
+        {
+            var forms = Application.OpenForms.Cast<Form>().ToList();
+            if (forms.OfType<PasswordPromptForm>().FirstOrDefault() is not { } prompt) return;
+            if (forms.FirstOrDefault(form => form is not PasswordPromptForm and not TrayPopup) is { } message)
+            {
+                refused = true;
+                message.Close();
+            }
+            else if (!typed)
+            {
+                typed = true;
+                prompt.Controls.OfType<UnderlineTextBox>().Single().Text = "wrong";
+                // After this tick, so the message box's own loop runs outside it.
+                prompt.BeginInvoke(new Action(() => prompt.AcceptButton!.PerformClick()));
+            }
+            else if (refused)
+            {
+                prompt.Close();
+            }
+        };
+        user.Start();
+        act();
+        return refused;
+    }
+
+    // Runs the popup's message loop and what is posted to this thread until the condition holds, ten seconds at most.
+    private static void Until(Func<bool> condition)
+    {
+        for (var until = DateTime.Now.AddSeconds(10); !condition() && DateTime.Now < until; Thread.Sleep(20))
+        {
+            Application.DoEvents();
+            Posted.Run();
+        }
+        Assert.True(condition());
+    }
+
+    // The account's awaits come back to the test's thread, as they come back to Program's. Not through Mono's
+    // WindowsFormsSynchronizationContext, which posts to the thread that first made one (need not be this test's)
+    // and which Mono puts in place again as controls are made; this one keeps what is posted for Until to run.
+    private static readonly PostedHere Posted = new();
+
+    private sealed class PostedHere : SynchronizationContext
+    {
+        private readonly ConcurrentQueue<(SendOrPostCallback Callback, object? State)> _posted = new();
+
+        public override void Post(SendOrPostCallback d, object? state) => _posted.Enqueue((d, state));
+
+        public void Run()
+        {
+            while (_posted.TryDequeue(out var posted)) posted.Callback(posted.State);
+        }
+    }
+
+    // Starts what awaits with this thread's Posted as its context, and runs the loop until it is done.
+    private static void Wait(Func<Task> start)
+    {
+        SynchronizationContext.SetSynchronizationContext(Posted);
+        var task = start();
+        Until(() => task.IsCompleted);
+        task.GetAwaiter().GetResult();
     }
 
     private static TrayPopup Show()
