@@ -147,6 +147,10 @@ public sealed class AccountTests : IDisposable
         check["VerifiedAt"] = DateTime.UtcNow - Subscription.OfflineGrace - TimeSpan.FromMinutes(1);
         ProtectedFile.Write(kept, check.ToJsonString());
         Assert.Equal(("active", false), (Restarted().Status, Restarted().IsActive));
+        // Setting the clock back does not stretch the grace.
+        check["VerifiedAt"] = DateTime.UtcNow + TimeSpan.FromDays(1);
+        ProtectedFile.Write(kept, check.ToJsonString());
+        Assert.False(Restarted().IsActive);
     });
 
     // Base {a,b}; this computer now has {a,c}, another computer wrote {b,d}: its notice brings the merge {c,d}.

@@ -37,24 +37,23 @@ public sealed class UpdateTests : IDisposable
     public async Task OnlyANewerReleaseIsOffered(string? published, bool offered)
     {
         if (published is not null) Publish(Version.Parse(published), "ObbeVan-Setup.exe", rightHash: true);
-        var updater = Restarted();
-        Assert.True(await updater.CheckNowAsync());
-        Assert.Equal(offered, updater.Available is not null);
+        Assert.True(await AppUpdater.Instance.CheckNowAsync());
+        Assert.Equal(offered, AppUpdater.Instance.Available is not null);
     }
 
     [Fact]
     public async Task TheOfferSurvivesARestartUntilTheVersionCatchesUpOrTheChannelDiffers()
     {
         Publish(Newer, "ObbeVan-Setup.exe", rightHash: true);
-        await Restarted().CheckNowAsync();
-        Assert.Equal(Newer, Restarted().Available?.Version);
+        await AppUpdater.Instance.CheckNowAsync();
+        Assert.Equal(Newer, OfferAfterRestart());
 
         var check = JsonNode.Parse(File.ReadAllText(CheckFile))!;
         File.WriteAllText(CheckFile, new JsonObject { ["Channel"] = 1, ["Version"] = Newer.ToString(), ["Sha256"] = "ab" }.ToJsonString());
-        Assert.Null(Restarted().Available);
+        Assert.Null(OfferAfterRestart());
         check["Version"] = AppUpdater.CurrentVersion.ToString();
         File.WriteAllText(CheckFile, check.ToJsonString());
-        Assert.Null(Restarted().Available);
+        Assert.Null(OfferAfterRestart());
     }
 
     [Theory]
@@ -64,12 +63,14 @@ public sealed class UpdateTests : IDisposable
     public async Task InstallStartsTheVerifiedInstallerOnly(string entry, bool rightHash, string? refusal)
     {
         Publish(Newer, entry, rightHash);
-        var updater = Restarted();
+        var updater = AppUpdater.Instance;
         await updater.CheckNowAsync();
         var started = false;
-        updater.InstallerStarted += delegate { started = true; };
+        EventHandler noted = delegate { started = true; };
+        updater.InstallerStarted += noted;
 
         Assert.Equal(refusal, await updater.InstallAsync());
+        updater.InstallerStarted -= noted;
         Assert.Equal(refusal is null, started);
         if (refusal is null)
         {
@@ -93,6 +94,18 @@ public sealed class UpdateTests : IDisposable
             new JsonObject { ["version"] = version.ToString(), ["sha256"] = hash }.ToJsonString());
     }
 
-    // A new AppUpdater, as after a restart: it reads update-check.json again.
-    private static AppUpdater Restarted() => (AppUpdater)Activator.CreateInstance(typeof(AppUpdater), nonPublic: true)!;
+    // What the app offers after a restart: a fresh AppDomain loads its types, and with them update-check.json, anew.
+    private static Version? OfferAfterRestart()
+    {
+        var restarted = AppDomain.CreateDomain("restarted", null, AppDomain.CurrentDomain.SetupInformation);
+        try
+        {
+            restarted.DoCallBack(() => AppDomain.CurrentDomain.SetData("offer", AppUpdater.Instance.Available?.Version));
+            return (Version?)restarted.GetData("offer");
+        }
+        finally
+        {
+            AppDomain.Unload(restarted);
+        }
+    }
 }

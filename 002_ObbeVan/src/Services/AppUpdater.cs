@@ -24,7 +24,6 @@ internal sealed record UpdateInfo(Version Version, string Sha256);
 /// </summary>
 internal sealed class AppUpdater
 {
-    public static AppUpdater Instance { get; } = new();
     /// <summary>
     /// Unset Version parts are -1, and 1.2 sorts below 1.2.0.0. Normalizing to 0 makes them equal.
     /// </summary>
@@ -46,6 +45,9 @@ internal sealed class AppUpdater
     private static readonly string DownloadFolder =
         Path.Combine(Path.GetTempPath(), "ObbeVan-Update");
     private static readonly HttpClient Http = CreateHttpClient();
+    // After the static fields above: the constructor reads FilePath, Channel and CurrentVersion, which are still
+    // unset before their initializers have run.
+    public static AppUpdater Instance { get; } = new();
 
     private const string ChannelKey = @"Software\ObbeVan";
     private const string ChannelValue = "UpdateChannel";

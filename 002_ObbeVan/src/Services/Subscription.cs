@@ -30,8 +30,12 @@ internal sealed class Subscription
 
     public event EventHandler? Changed;
 
-    /// <summary>Only a paid subscription whose last good check lies within the offline grace.</summary>
-    public bool IsActive => Current is { Status: "active" } check && DateTime.UtcNow - check.VerifiedAt < OfflineGrace;
+    /// <summary>
+    /// Only a paid subscription whose last good check lies within the offline grace; a check dated after now (the
+    /// clock set back) does not count.
+    /// </summary>
+    public bool IsActive => Current is { Status: "active" } check
+        && DateTime.UtcNow - check.VerifiedAt is var age && age >= TimeSpan.Zero && age < OfflineGrace;
 
     /// <summary>The row's status, "none" when the account has no row, null until it has been checked.</summary>
     public string? Status => Current?.Status;
