@@ -69,16 +69,10 @@ namespace Supabase.Realtime
         public void OnPostgresChange(Action<RealtimeChannel, PostgresChangesResponse> handler,
             PostgresChangesOptions.ListenType listenType, PostgresChangesFilter filter)
         {
+            // The app listens to every kind of change (ListenType.All), which is all the stream sends.
             _handler += handler;
-            var change = listenType switch
-            {
-                PostgresChangesOptions.ListenType.Inserts => "INSERT",
-                PostgresChangesOptions.ListenType.Updates => "UPDATE",
-                PostgresChangesOptions.ListenType.Deletes => "DELETE",
-                _ => "*",
-            };
             _query = "table=" + Uri.EscapeDataString(filter.Table ?? string.Empty)
-                + "&filter=" + Uri.EscapeDataString(filter.Filter ?? string.Empty) + "&event=" + change;
+                + "&filter=" + Uri.EscapeDataString(filter.Filter ?? string.Empty);
         }
 
         /// <summary>Joined once the service accepts the stream; it stays joined until the stream ends.</summary>
@@ -152,7 +146,7 @@ namespace Supabase.Realtime.PostgresChanges
 {
     public static class PostgresChangesOptions
     {
-        public enum ListenType { All, Inserts, Updates, Deletes }
+        public enum ListenType { All }
     }
 
     public sealed class PostgresChangesFilter

@@ -243,14 +243,14 @@ class Handler(BaseHTTPRequestHandler):
     # Change notices --------------------------------------------------------
 
     def stream(self):
-        """One JSON line per change of the caller's rows in `table` that match `filter` (column=eq.value) and
-        `event` (*, INSERT or UPDATE); an empty line every 15 seconds finds out when the app has gone."""
+        """One JSON line per change of the caller's rows in `table` that match `filter` (column=eq.value);
+        an empty line every 15 seconds finds out when the app has gone."""
         with lock:
             who = self.caller()
             seen = len(changes)
         if who is None:
             return self.send(401, {"message": "JWT expired or missing"})
-        table, event = self.query.get("table"), self.query.get("event", "*")
+        table = self.query.get("table")
         column, _, value = self.query.get("filter", "").partition("=eq.")
         self.send_response(200)
         self.send_header("Content-Type", "application/x-ndjson")
@@ -263,7 +263,7 @@ class Handler(BaseHTTPRequestHandler):
                     lock.wait_for(lambda: len(changes) > seen, timeout=15)
                     fresh, seen = changes[seen:], len(changes)
                 lines = [json.dumps(change) + "\n" for change in fresh
-                         if change["table"] == table and event in ("*", change["type"])
+                         if change["table"] == table
                          and change["record"]["user_id"] == who
                          and (not column or text(change["record"].get(column)) == value)]
                 self.wfile.write(("".join(lines) or "\n").encode())
