@@ -111,6 +111,37 @@ public sealed class AccountTests : IDisposable
         Assert.True(await PublishedAsync(row => (string?)row["status"] == "stopped"));
     });
 
+    // Paid and inside its window, the session closes a program on the Blocked apps list, also one added while it
+    // runs, and leaves running what is not on the list, and the blocked ones during a pause.
+    [Fact]
+    public Task APaidSessionClosesTheBlockedApps() => OnUi(async () =>
+    {
+        using var game = Programs.StartAs("game.exe");
+        using var chat = Programs.StartAs("chat.exe");
+        SaveProfile(new ScheduleSettings { Recurrence = "Daily", ActiveAllDay = true });
+        var file = ProfileStore.Load();
+        file.Profiles[0].Apps = [game.Process.StartInfo.FileName];
+        ProfileStore.Save(file);
+        await SignInAsync();
+        await PayAsync();
+        await Subscription.Instance.CheckAsync();
+        var session = Session.Instance;
+        session.Start();
+        Assert.True(await Until(() => game.Process.HasExited), "the blocked app kept running");
+        Assert.False(chat.Process.HasExited);
+
+        session.Pause();
+        using var paused = Programs.StartAs("game.exe");
+        await Task.Delay(2000);
+        Assert.False(paused.Process.HasExited, "a pause closed the blocked app");
+        session.Start(); // as the pause's timer does when it ends
+        Assert.True(await Until(() => paused.Process.HasExited));
+
+        Assert.True(WebFilterList.TryAddApps([chat.Process.StartInfo.FileName], out _, out _, out _));
+        Assert.True(await Until(() => chat.Process.HasExited), "the app added mid-session kept running");
+        session.Stop();
+    });
+
     [Fact]
     public Task OutsideItsWindowAPaidSessionIsScheduledAndDoesNotPause() => OnUi(async () =>
     {
@@ -267,10 +298,11 @@ public sealed class AccountTests : IDisposable
         Assert.True(await Until(() => Linked()));
     }
 
+    // One pause left today, whichever of the tests paused before.
     private static void SaveProfile(ScheduleSettings schedule, params string[] sites) => ProfileStore.Save(new ProfileFile
     {
         Selected = "Werk",
-        Profiles = [new ProfileSettings { Name = "Werk", Urls = [.. sites], TimesPerDay = 1, Schedule = schedule }],
+        Profiles = [new ProfileSettings { Name = "Werk", Urls = [.. sites], TimesPerDay = DailyPauses.Instance.Count + 1, Schedule = schedule }],
     });
 
     private static bool SameSites(JsonObject? row, params string[] sites) =>

@@ -12,13 +12,13 @@ public sealed class BrowserGuardTests
         using var chrome = Programs.StartAs("chrome.exe");
         try
         {
-            BrowserGuard.Instance.Apply(true);
+            BrowserGuard.Instance.Apply(true, []);
             Assert.True(firefox.Process.WaitForExit(5000), "the unsupported browser kept running");
             Assert.False(chrome.Process.HasExited);
         }
         finally
         {
-            BrowserGuard.Instance.Apply(false);
+            BrowserGuard.Instance.Apply(false, []);
         }
     }
 }

@@ -158,7 +158,7 @@ internal sealed class Session
         // The same condition under which FollowSchedule enforces the full site list.
         if (_started && !_locked && !IsPaused && _inTimeBlock && _limitReached)
         {
-            Enforce(_profile.Urls, _profile.BlockUnsupportedBrowsers, _profile.BlockTaskManager, _profile.BlockDateTimeSettings, _profile.BlockUninstallDuringSession, _profile.Segments);
+            Enforce(_profile.Urls, _profile.Apps ?? [], _profile.BlockUnsupportedBrowsers, _profile.BlockTaskManager, _profile.BlockDateTimeSettings, _profile.BlockUninstallDuringSession, _profile.Segments);
         }
     }
 
@@ -171,8 +171,13 @@ internal sealed class Session
         }
 
         var snapshot = _profile;
-        // Apps only reach the usage tracking in the next schedule tick; nothing is enforced here.
         snapshot.Apps = [.. apps];
+
+        // The same condition as in UseUrls: the programs are closed at once while the filter is in effect.
+        if (_started && !_locked && !IsPaused && _inTimeBlock && _limitReached)
+        {
+            Enforce(_profile.Urls, _profile.Apps, _profile.BlockUnsupportedBrowsers, _profile.BlockTaskManager, _profile.BlockDateTimeSettings, _profile.BlockUninstallDuringSession, _profile.Segments);
+        }
     }
 
     /// <summary>
@@ -231,9 +236,9 @@ internal sealed class Session
         // In milliseconds. Example: 3 minutes gives 180000.
         _resumeTimer.Interval = minutes * 60 * 1000;
         _resumeTimer.Start();
-        // Only the site list and the browser block are released. Rules, task manager, date-time
+        // Only the site list, the blocked apps and the browser block are released. Rules, task manager, date-time
         // and uninstall blocks stay on.
-        Enforce([], false, _profile!.BlockTaskManager, _profile!.BlockDateTimeSettings, _profile!.BlockUninstallDuringSession, _profile!.Segments);
+        Enforce([], [], false, _profile!.BlockTaskManager, _profile!.BlockDateTimeSettings, _profile!.BlockUninstallDuringSession, _profile!.Segments);
         Log.Info($"Sessie {minutes} minuut/minuten gepauzeerd, tot {ResumesAt:HH:mm:ss}: webadressen, apps en "
             + $"niet-ondersteunde browsers zijn vrij, Rules en Settings blijven aan. "
             + $"Nog {PausesLeftToday} van {PausesPerDay} pauzes over vandaag.");
@@ -248,7 +253,7 @@ internal sealed class Session
         DailyUsage.Instance.StopTracking();
         ProfileStore.RememberStopped(stopped: true);
         // Everything is released, Rules included.
-        Enforce([], false, false, false, false, []);
+        Enforce([], [], false, false, false, false, []);
         Log.Info("Sessie gestopt.");
     }
 
@@ -282,7 +287,7 @@ internal sealed class Session
             EndPause();
             _inTimeBlock = false;
             DailyUsage.Instance.StopTracking();
-            Enforce([], false, false, false, false, []);
+            Enforce([], [], false, false, false, false, []);
             Log.Info("Geen actief abonnement: webfilter staat uit.");
         }
         else
@@ -331,29 +336,29 @@ internal sealed class Session
 
         if (!inWindow)
         {
-            Enforce([], false, false, false, false, []);
+            Enforce([], [], false, false, false, false, []);
             Log.Info("Buiten het tijdblok: webfilter staat uit tot het volgende tijdblok.");
         }
         else if (!reached)
         {
             // Inside the window but under the limit, every guard except the site list is on.
-            Enforce([], _profile.BlockUnsupportedBrowsers, _profile.BlockTaskManager, _profile.BlockDateTimeSettings, _profile.BlockUninstallDuringSession, _profile.Segments);
+            Enforce([], [], _profile.BlockUnsupportedBrowsers, _profile.BlockTaskManager, _profile.BlockDateTimeSettings, _profile.BlockUninstallDuringSession, _profile.Segments);
             Log.Info($"Daglimiet: {(int)DailyUsage.Instance.Used.TotalMinutes} van "
                 + $"{schedule.MaxMinutesPerDay} minuten gebruikt, webadressen worden nog niet geblokkeerd.");
         }
         else
         {
-            Enforce(_profile.Urls, _profile.BlockUnsupportedBrowsers, _profile.BlockTaskManager, _profile.BlockDateTimeSettings, _profile.BlockUninstallDuringSession, _profile.Segments);
+            Enforce(_profile.Urls, _profile.Apps ?? [], _profile.BlockUnsupportedBrowsers, _profile.BlockTaskManager, _profile.BlockDateTimeSettings, _profile.BlockUninstallDuringSession, _profile.Segments);
             Log.Info(limited
                 ? $"Daglimiet van {schedule.MaxMinutesPerDay} minuten bereikt: webadressen worden geblokkeerd tot middernacht."
                 : "Binnen het tijdblok: webfilter staat aan.");
         }
     }
 
-    private void Enforce(IEnumerable<string> urls, bool blockUnsupportedBrowsers, bool blockTaskManager, bool blockDateTime, bool blockUninstall, IEnumerable<SegmentRule> segments)
+    private void Enforce(IEnumerable<string> urls, IEnumerable<string> apps, bool blockUnsupportedBrowsers, bool blockTaskManager, bool blockDateTime, bool blockUninstall, IEnumerable<SegmentRule> segments)
     {
         BrowserMonitor.Instance.Apply(urls);
-        BrowserGuard.Instance.Apply(blockUnsupportedBrowsers);
+        BrowserGuard.Instance.Apply(blockUnsupportedBrowsers, apps);
         SegmentGuard.Instance.Apply(segments);
         TaskManagerGuard.Instance.Apply(blockTaskManager);
         DateTimeGuard.Instance.Apply(blockDateTime);
