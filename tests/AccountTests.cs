@@ -70,7 +70,7 @@ public sealed class AccountTests : IDisposable
     [InlineData(false, "Inloggen met Google is geannuleerd.", "Inloggen met Google is geannuleerd.")]
     public Task GoogleSignInComesBackThroughTheCallback(bool choose, string? outcome, string page) => OnUi(async () =>
     {
-        var opened = BrowserStandIn();
+        var opened = Programs.BrowserStandIn();
         ExtensionStatusServer.Instance.Start();
         var signIn = Account.Instance.SignInWithGoogleAsync();
         Assert.True(await Until(() => File.Exists(opened)));
@@ -345,18 +345,4 @@ public sealed class AccountTests : IDisposable
     }
 
     private static Subscription Restarted() => (Subscription)Activator.CreateInstance(typeof(Subscription), nonPublic: true)!;
-
-    // A stand-in xdg-open on PATH that notes the link it is given; returns where.
-    private static string BrowserStandIn()
-    {
-        var folder = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "browser");
-        var opened = Path.Combine(folder, "opened");
-        Directory.CreateDirectory(folder);
-        File.Delete(opened);
-        File.WriteAllText(Path.Combine(folder, "xdg-open"), $"#!/bin/sh\nprintf '%s' \"$1\" > '{opened}.part' && mv '{opened}.part' '{opened}'\n");
-        Process.Start("chmod", "+x \"" + Path.Combine(folder, "xdg-open") + "\"")!.WaitForExit();
-        var path = Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
-        if (!path.StartsWith(folder + ":", StringComparison.Ordinal)) Environment.SetEnvironmentVariable("PATH", folder + ":" + path);
-        return opened;
-    }
 }

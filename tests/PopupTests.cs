@@ -1,8 +1,10 @@
 using System.Collections.Concurrent;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using ObbeVan.Controls;
 using ObbeVan.Forms;
@@ -142,6 +144,47 @@ public sealed class PopupTests
         }
     }
 
+    // Continue with Google pressed again while the browser is still out: the second attempt, finished through the
+    // callback, signs in and closes the sheet; the first, which it abandoned, shows no error over it.
+    [Fact]
+    public void ASecondGooglePressTakesOverFromTheFirstAttempt()
+    {
+        using var standIn = Programs.StartStandIn(Guid.NewGuid().ToString("N"));
+        var opened = Programs.BrowserStandIn();
+        ExtensionStatusServer.Instance.Start();
+        var previous = SynchronizationContext.Current;
+        using var popup = Show();
+        try
+        {
+            Wait(Account.Instance.StartAsync);
+            Raise(Find<PopupHeader>(popup), "AccountClicked", EventArgs.Empty);
+            var login = Find<LoginSheet>(popup);
+            SynchronizationContext.SetSynchronizationContext(Posted);
+            Press(login, "Continue with Google");
+            Until(() => File.Exists(opened));
+            File.Delete(opened);
+            Press(login, "Continue with Google");
+            Until(() => File.Exists(opened));
+            Assert.Equal("Finish signing in in your browser.", Field(login, "_message"));
+
+            // The browser: the stand-in's account choice, where the test picks the first account.
+            var url = new Uri(File.ReadAllText(opened));
+            using var http = new HttpClient();
+            Wait(async () =>
+            {
+                var link = Regex.Match(await http.GetStringAsync(url), "href=\"([^\"]*user=[^\"]*)\"").Groups[1].Value;
+                await http.GetStringAsync(new Uri(url, WebUtility.HtmlDecode(link)));
+            });
+            Until(() => !login.Visible);
+            Assert.True(Account.Instance.HasSession);
+        }
+        finally
+        {
+            Wait(Account.Instance.SignOutAsync);
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
+    }
+
     // Does what brings the password prompt, types a wrong password and cancels the prompt once it was refused.
     private static bool RefusedWrongPassword(Action act)
     {
@@ -234,9 +277,9 @@ public sealed class PopupTests
         return menu.Items.Cast<ToolStripItem>().Single(item => item.Text == text);
     }
 
-    // A click on the visible button with this text.
+    // A click on the visible, enabled button with this text.
     private static void Press(Control root, string text) =>
-        Call(All<RaisedButton>(root).Single(button => button.Visible && button.Text == text), "OnClick", EventArgs.Empty);
+        Call(All<RaisedButton>(root).Single(button => button.Visible && button.Enabled && button.Text == text), "OnClick", EventArgs.Empty);
 
     // Fills the visible fields from the top.
     private static void Type(Control sheet, params string[] values)

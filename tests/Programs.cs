@@ -54,6 +54,20 @@ internal static class Programs
         return started;
     }
 
+    // A stand-in xdg-open on PATH that notes the link it is given; returns where.
+    public static string BrowserStandIn()
+    {
+        var folder = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "browser");
+        var opened = Path.Combine(folder, "opened");
+        Directory.CreateDirectory(folder);
+        File.Delete(opened);
+        File.WriteAllText(Path.Combine(folder, "xdg-open"), $"#!/bin/sh\nprintf '%s' \"$1\" > '{opened}.part' && mv '{opened}.part' '{opened}'\n");
+        Process.Start("chmod", "+x \"" + Path.Combine(folder, "xdg-open") + "\"")!.WaitForExit();
+        var path = Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
+        if (!path.StartsWith(folder + ":", StringComparison.Ordinal)) Environment.SetEnvironmentVariable("PATH", folder + ":" + path);
+        return opened;
+    }
+
     public static NamedPipeServerStream ServePipe() =>
         new(ExtensionPipe.Name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 }

@@ -29,6 +29,8 @@ internal sealed class TrayPopup : Form
     private readonly SheetCurtain _curtain = new();
     private readonly PopupMenu _menu = new();
     private readonly System.Windows.Forms.Timer _refresh = new() { Interval = 1000 };
+    // Counts the sign-in attempts, so one that a newer attempt replaced knows it.
+    private int _signIns;
 
     public TrayPopup()
     {
@@ -73,7 +75,8 @@ internal sealed class TrayPopup : Form
         _login.GoogleRequested += async (_, _) =>
         {
             _login.ShowMessage("Finish signing in in your browser.", error: false);
-            await SignInAsync(Account.Instance.SignInWithGoogleAsync);
+            // Not busy: a second press abandons this attempt, or the e-mail sign-in takes its place.
+            await SignInAsync(Account.Instance.SignInWithGoogleAsync, busy: false);
         };
         _login.SignUpRequested += (_, _) => OpenWebsite();
         _security.CloseRequested += CloseSheets;
@@ -350,9 +353,10 @@ internal sealed class TrayPopup : Form
         _login.ShowMessage("A session needs an account with an active subscription. Sign in with it first.", error: false);
     }
 
-    private async Task SignInAsync(Func<Task<string?>> signIn)
+    private async Task SignInAsync(Func<Task<string?>> signIn, bool busy = true)
     {
-        _login.Busy = true;
+        var attempt = ++_signIns;
+        _login.Busy = busy;
         string? error;
         try
         {
@@ -360,7 +364,9 @@ internal sealed class TrayPopup : Form
         }
         catch (OperationCanceledException)
         {
-            // A Google sign-in the browser never finished, or one a newer attempt replaced.
+            // A Google sign-in a newer attempt replaced ends quietly: the newer one's note or result stands.
+            if (attempt != _signIns) return;
+            // A Google sign-in the browser never finished.
             error = "The sign-in was not finished. Try again.";
         }
         _login.Busy = false;
