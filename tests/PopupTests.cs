@@ -163,6 +163,7 @@ public sealed class PopupTests
             Press(login, "Continue with Google");
             Until(() => File.Exists(opened));
             File.Delete(opened);
+            Assert.True(All<RaisedButton>(login).All(button => button.Enabled), "the sheet stayed busy");
             Press(login, "Continue with Google");
             Until(() => File.Exists(opened));
             Assert.Equal("Finish signing in in your browser.", Field(login, "_message"));
@@ -277,9 +278,9 @@ public sealed class PopupTests
         return menu.Items.Cast<ToolStripItem>().Single(item => item.Text == text);
     }
 
-    // A click on the visible, enabled button with this text.
+    // A click on the visible button with this text.
     private static void Press(Control root, string text) =>
-        Call(All<RaisedButton>(root).Single(button => button.Visible && button.Enabled && button.Text == text), "OnClick", EventArgs.Empty);
+        Call(All<RaisedButton>(root).Single(button => button.Visible && button.Text == text), "OnClick", EventArgs.Empty);
 
     // Fills the visible fields from the top.
     private static void Type(Control sheet, params string[] values)
