@@ -236,8 +236,8 @@ internal sealed class Session
         // In milliseconds. Example: 3 minutes gives 180000.
         _resumeTimer.Interval = minutes * 60 * 1000;
         _resumeTimer.Start();
-        // Only the site list, the blocked apps and the browser block are released. Rules, task manager, date-time
-        // and uninstall blocks stay on.
+        // Only the site list, the blocked apps and the browser block are released. Rules, task
+        // manager, date-time and uninstall blocks stay on.
         Enforce([], [], false, _profile!.BlockTaskManager, _profile!.BlockDateTimeSettings, _profile!.BlockUninstallDuringSession, _profile!.Segments);
         Log.Info($"Sessie {minutes} minuut/minuten gepauzeerd, tot {ResumesAt:HH:mm:ss}: webadressen, apps en "
             + $"niet-ondersteunde browsers zijn vrij, Rules en Settings blijven aan. "
