@@ -123,7 +123,16 @@ public sealed class PopupTests
             Press(popup, "Start");
             Assert.Equal(SessionState.Active, Session.Instance.State);
 
+            // The lock's sheet, shown and closed once, then opened with a password set: the unlock page has its
+            // password field laid out between the subtitle and Unlock access.
+            Raise(Find<PopupHeader>(popup), "LockClicked", EventArgs.Empty);
+            var security = Find<SecuritySheet>(popup);
+            Raise(security, "CloseRequested", EventArgs.Empty);
             AppPassword.Set("abcd");
+            Raise(Find<PopupHeader>(popup), "LockClicked", EventArgs.Empty);
+            var field = security.Controls.OfType<FieldBox>().Single(box => box.Visible);
+            Assert.True(field.Top >= ((RectangleF)Field(security, "_subtitleBounds")).Bottom
+                && field.Bottom <= All<RaisedButton>(security).Single(button => button.Visible).Top, "the password field was not laid out");
             Assert.True(RefusedWrongPassword(() => MenuItem(popup, "Settings").PerformClick()));
             Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), form => form is SystemConfigurationForm);
             Assert.True(RefusedWrongPassword(() => Press(popup, "Stop")));

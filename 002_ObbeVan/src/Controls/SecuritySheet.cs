@@ -254,6 +254,14 @@ namespace ObbeVan.Controls
             get { return AppPassword.IsSet ? "On. It is asked before anything that would loosen the blocking." : "Off. Anyone at this computer can stop a session or quit ObbeVan."; }
         }
 
+        protected override void OnVisibleChanged(EventArgs e)
+        {
+            base.OnVisibleChanged(e);
+            // While the sheet is hidden every child reports invisible, so a page opened then got no
+            // fields laid out. Once shown, the page is laid out again.
+            if (Visible) PerformLayout();
+        }
+
         protected override void OnLayout(LayoutEventArgs levent)
         {
             base.OnLayout(levent);
