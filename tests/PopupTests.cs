@@ -79,7 +79,7 @@ public sealed class PopupTests
         ProfileStore.Save(new ProfileFile
         {
             Selected = "Limit",
-            Profiles = [new ProfileSettings { Name = "Limit", Schedule = new ScheduleSettings { Mode = "DailyLimit", MaxMinutesPerDay = 30 } }],
+            Profiles = [new ProfileSettings { Name = "Limit", Schedule = new ScheduleSettings { Mode = "DailyLimit", MaxMinutesPerDay = 150 } }],
         });
         using var popup = Show();
         Press(popup, "Start");
@@ -87,6 +87,9 @@ public sealed class PopupTests
         var clock = Find<SessionClock>(popup);
         Assert.Equal(ClockStatus.Locked, Field(clock, "_status"));
         Assert.Equal("DailyLimit", Field(clock, "_face").ToString());
+        // Two hours or more left show their hours, the minutes under 60.
+        var digits = typeof(SessionClock).GetMethod("FormatRemaining", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [Field(clock, "_remaining")]);
+        Assert.Matches(@"^0[12]:[0-5]\d,[0-5]\d$", (string)digits!);
         var login = Find<LoginSheet>(popup);
         Assert.True(login.Visible);
         Assert.Contains("active subscription", (string)Field(login, "_message"));

@@ -464,9 +464,10 @@ internal sealed class SessionClock : Control
     {
         var seconds = WholeSeconds(remaining);
         var m = seconds % 60;
-        var f = seconds / 60;
-        // Minutes go before the comma and seconds after it, so 125 seconds reads "00:02,05".
-        return $"00:{f:00},{m:00}";
+        var f = seconds / 60 % 60;
+        // Hours, then minutes before the comma and seconds after it, so 125 seconds reads "00:02,05"
+        // and two and a half hours "02:30,00".
+        return $"{seconds / 3600:00}:{f:00},{m:00}";
     }
 
     private static (float X, float Y) PointOn(float cx, float cy, float radius, float angleDegrees)
