@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -218,6 +219,19 @@ public sealed class AccountTests : IDisposable
         {
             WebFilterList.Changed -= inBetween;
         }
+    });
+
+    // More sites than the account keeps: the ones past what it keeps stay on this computer, not taken as removed.
+    [Fact]
+    public Task SitesPastWhatTheAccountKeepsStayOnThisComputer() => OnUi(async () =>
+    {
+        await LinkAsync([.. Enumerable.Range(0, 2001).Select(i => $"site{i:0000}.com")]);
+        var busy = typeof(AccountSync).GetField("_busy", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        Assert.True(await Until(() => !(bool)busy.GetValue(AccountSync.Instance)!));
+        await AccountSync.Instance.SyncAsync();
+
+        Assert.Contains("site2000.com", WebFilterList.SelectedUrls());
+        Assert.Equal(2000, ((JsonArray)(await RowAsync())!["sites"]!).Count);
     });
 
     private static Task OnUi(Func<Task> test)

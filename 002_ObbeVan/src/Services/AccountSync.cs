@@ -179,8 +179,8 @@ internal sealed partial class AccountSync {
         if ((await RequestAsync(auth, HttpMethod.Post, "sync_state", row, "return=representation,resolution=ignore-duplicates")).Count == 0) return false;
 
         // A fresh file for the new link keeps this computer's DeviceId, and the sites just
-        // inserted become the agreed base.
-        _file = new SyncFile { UserId = auth.UserId, DeviceId = _file.DeviceId, Sites = sites };
+        // inserted (at most MaxSites) become the agreed base.
+        _file = new SyncFile { UserId = auth.UserId, DeviceId = _file.DeviceId, Sites = [.. sites.Take(MaxSites)] };
         _published = local;
         Save();
         Log.Info("Gekoppeld aan het account: de Chrome-extensie volgt nu de sessie, de webadressen en de Short-Form Content Filter van deze computer.");
@@ -223,7 +223,7 @@ internal sealed partial class AccountSync {
 
         // The write is made on what the account contained when it was read and carries for that what the column changed at was
         // then, so a change written in between is not lost, it is read and joined above on the next check instead.
-        if (!SameSites(sites, remote))
+        if (!SameSites([.. sites.Take(MaxSites)], remote))
         {
             columns["sites"] = SitesColumn(sites);
             // Compare-and-set on sites_changed_at. If another computer wrote the sites since the
@@ -242,8 +242,9 @@ internal sealed partial class AccountSync {
         }
 
         // The base and published state move only after the account accepted the write, or when
-        // nothing needed writing.
-        _file.Sites = sites;
+        // nothing needed writing. The base is what the account holds, so sites past MaxSites stay
+        // new here and are not taken as removed elsewhere.
+        _file.Sites = [.. sites.Take(MaxSites)];
         _published = local;
         Save();
         return true;
