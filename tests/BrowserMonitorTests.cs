@@ -22,11 +22,13 @@ public sealed class BrowserMonitorTests
             Assert.True((bool)state["connected"]!);
             Assert.Equal("reddit.com", (string?)state["blocked"]![0]);
 
-            await NativeHostTests.WriteFrameAsync(host, "{\"type\":\"open\",\"urls\":[\"https://www.youtube.com/watch?v=1\"]}");
+            await NativeHostTests.WriteFrameAsync(host, "{\"type\":\"open\",\"urls\":[\"https://www.youtube.com/watch?v=1\",\"https://www.google.com/search?q=ada@example.com\"]}");
             var until = DateTime.Now.AddSeconds(10);
             while (!BrowserMonitor.Instance.IsOpen("youtube.com") && DateTime.Now < until) await Task.Delay(100);
             Assert.True(BrowserMonitor.Instance.IsOpen("youtube.com"));
             Assert.False(BrowserMonitor.Instance.IsOpen("reddit.com"));
+            // An e-mail address in the query does not stand for the site.
+            Assert.True(BrowserMonitor.Instance.IsOpen("google.com"));
 
             // A choice saved on the Element Blocker tab reaches the extension at once.
             ShortFormFilter.Update(new ElementBlockerChoice(true, false, false, false, false, false, false, false, false));

@@ -31,12 +31,13 @@ internal static class WebFilter
         var schemeEnd = text.IndexOf("://", StringComparison.Ordinal);
         if (schemeEnd >= 0) text = text[(schemeEnd + 3)..];
 
+        // The path goes first, so an at sign in it or in the query (an e-mail address) is left out.
+        var pathStart = text.IndexOfAny(['/', '?', '#', '\\']);
+        if (pathStart >= 0) text = text[..pathStart];
+
         // user@host is not an address to block.
         var userEnd = text.LastIndexOf('@');
         if (userEnd >= 0) text = text[(userEnd + 1)..];
-
-        var pathStart = text.IndexOfAny(['/', '?', '#', '\\']);
-        if (pathStart >= 0) text = text[..pathStart];
 
         // A port, as in "host:8080" or cut off as just "host:". A bare IPv6
         // address also contains colons and is rejected by the check below.
