@@ -125,7 +125,8 @@ public sealed class SystemConfigurationTests : IDisposable
     [Fact]
     public void DeletesTheSelectedProfileAfterConfirmationButNotTheNewProfileEntry()
     {
-        Store(new ProfileSettings { Name = "Thuis" }, new ProfileSettings { Name = "Werk", Urls = ["reddit.com"] });
+        // Thuis, shown once Werk is gone, is stored without an app list.
+        Store(new ProfileSettings { Name = "Thuis", Apps = null! }, new ProfileSettings { Name = "Werk", Urls = ["reddit.com"] });
         var form = Open();
         var profiles = Find<ComboBox>(form);
 

@@ -1333,7 +1333,8 @@ internal sealed partial class SystemConfigurationForm : Form
         _urlList.Items.Clear();
         _urlList.Items.AddRange(settings.Urls.Cast<object>().ToArray());
         _appList.Items.Clear();
-        _appList.Items.AddRange(settings.Apps.Cast<object>().ToArray());
+        // A profile's Apps may be null, as where the list is edited.
+        _appList.Items.AddRange((settings.Apps ?? []).Cast<object>().ToArray());
         UpdateSelectAllBoxes();
 
         _blockUnsupportedBrowsers.Checked = settings.BlockUnsupportedBrowsers;
