@@ -203,9 +203,8 @@ internal sealed class SegmentGuard : IDisposable
         _rules = [];
         _stop.Set();
         // Waits at most two seconds. The thread is a background thread, so it can not keep the
-        // process alive if it runs longer.
-        _thread?.Join(TimeSpan.FromSeconds(2));
-        _stop.Dispose();
+        // process alive if it runs longer; the event it still waits on is then left undisposed.
+        if (_thread?.Join(TimeSpan.FromSeconds(2)) != false) _stop.Dispose();
     }
 
     private static string Domain(string url) =>
