@@ -79,8 +79,9 @@ internal sealed class UninstallBlocker : IDisposable
     private UninstallBlocker()
     {
         _timer.Tick += (_, _) => Watch();
-        // Undoes the policies at logoff even when Dispose is never reached.
-        SystemEvents.SessionEnded += (_, _) => RemovePolicies();
+        // Undoes the policies at logoff even when Dispose is never reached; cleared as in Dispose,
+        // so a later tick does not set them again.
+        SystemEvents.SessionEnded += (_, _) => { _enabled = false; RemovePolicies(); };
     }
 
     public void Apply(bool enabled)
