@@ -146,7 +146,7 @@ internal sealed partial class SystemConfigurationForm : Form
         Controls.Add(newNameBox);
 
         var tips = new ToolTip();
-        Button Icon(int left, string glyph, string tip, Action click)
+        Button IconButton(int left, string glyph, string tip, Action click)
         {
             var button = new Button
             {
@@ -166,8 +166,8 @@ internal sealed partial class SystemConfigurationForm : Form
             return button;
         }
 
-        Icon(558, "\uE74E", "Profiel opslaan", SaveOnly);
-        Icon(592, "\uE74D", "Profiel verwijderen", DeleteProfile);
+        IconButton(558, "\uE74E", "Profiel opslaan", SaveOnly);
+        IconButton(592, "\uE74D", "Profiel verwijderen", DeleteProfile);
     }
 
     private void BuildDialogButtons()
@@ -340,8 +340,8 @@ internal sealed partial class SystemConfigurationForm : Form
         page.Controls.Add(options);
 
         var pause = new GroupBox { Text = "Pause settings", Bounds = new Rectangle(496, 261, 233, 110) };
-        _timeoutMinutes = new NumericUpDown { Bounds = new Rectangle(12, 30, 77, 27), Minimum = 1, Maximum = 3, Value = 1 };
-        _timesPerDay = new NumericUpDown { Bounds = new Rectangle(12, 68, 77, 27), Minimum = 1, Maximum = 3, Value = 1 };
+        _timeoutMinutes = new NumericUpDown { Bounds = new Rectangle(12, 30, 77, 27), Minimum = Session.MinPauseMinutes, Maximum = Session.MaxPauseMinutes, Value = 1 };
+        _timesPerDay = new NumericUpDown { Bounds = new Rectangle(12, 68, 77, 27), Minimum = Session.MinPausesPerDay, Maximum = Session.MaxPausesPerDay, Value = 1 };
         pause.Controls.AddRange([_timeoutMinutes, Lbl("minutes", 97, 33), _timesPerDay, Lbl("times per day", 97, 71)]);
         page.Controls.Add(pause);
 
@@ -461,7 +461,7 @@ internal sealed partial class SystemConfigurationForm : Form
         var page = NewPage("Element Blocker");
 
         // One header click selects every element; the outside boxes follow along.
-        var shortFormAll = new GroupBox { Text = "Short-Form Content Filter", Bounds = new Rectangle(8, 15, 705, 172) };
+        var shortFormGroup = new GroupBox { Text = "Short-Form Content Filter", Bounds = new Rectangle(8, 15, 705, 172) };
         _shortFormSelectAll = Chk("Select All", 16, 32, false);
         // With AutoCheck off, a click does not toggle the box itself. Its state comes only from
         // UpdateShortFormSelectAll. A click checks all five unless all are already checked, in
@@ -486,11 +486,11 @@ internal sealed partial class SystemConfigurationForm : Form
             box.CheckedChanged += (_, _) => UpdateShortFormSelectAll();
         UpdateShortFormSelectAll();
 
-        shortFormAll.Controls.AddRange([_shortFormSelectAll, .. ShortFormBoxes]);
-        page.Controls.Add(shortFormAll);
+        shortFormGroup.Controls.AddRange([_shortFormSelectAll, .. ShortFormBoxes]);
+        page.Controls.Add(shortFormGroup);
         page.Controls.Add(Lbl("De filter werkt in Chrome, Edge en Brave via de browserextensie van ObbeVan.", 8, 199));
 
-        var feedAll = new GroupBox { Text = "Feed Content Filter", Bounds = new Rectangle(8, 228, 705, 140) };
+        var feedGroup = new GroupBox { Text = "Feed Content Filter", Bounds = new Rectangle(8, 228, 705, 140) };
         _feedSelectAll = Chk("Select All", 16, 32, false);
         // Works as the short-form header does: a click checks all four feeds unless all are
         // already checked.
@@ -512,8 +512,8 @@ internal sealed partial class SystemConfigurationForm : Form
             box.CheckedChanged += (_, _) => UpdateFeedSelectAll();
         UpdateFeedSelectAll();
 
-        feedAll.Controls.AddRange([_feedSelectAll, .. FeedBoxes]);
-        page.Controls.Add(feedAll);
+        feedGroup.Controls.AddRange([_feedSelectAll, .. FeedBoxes]);
+        page.Controls.Add(feedGroup);
 
         return page;
     }
@@ -600,10 +600,10 @@ internal sealed partial class SystemConfigurationForm : Form
         // This runs before the Problem check, so it also sees rules that are then refused.
         SegmentGuard.RememberProducts(rule);
 
-        string? amiss = SegmentGuard.Problem(rule);
-        if (amiss is not null)
+        string? problem = SegmentGuard.Problem(rule);
+        if (problem is not null)
         {
-            ShowError(amiss);
+            ShowError(problem);
             return false;
         }
 
@@ -953,7 +953,7 @@ internal sealed partial class SystemConfigurationForm : Form
         var known = _appList.Items.Cast<string>().ToHashSet(StringComparer.OrdinalIgnoreCase);
         // HashSet.Add returns false for a path already present. The filter therefore drops both
         // paths already in the list and repeats within the selection.
-        _appList.Items.AddRange(chosen.Where(known.Add).Cast<object>().ToArray());
+        _appList.Items.AddRange(chosen.Where(known.Add).ToArray());
         UpdateSelectAllBoxes();
     }
 
@@ -994,7 +994,7 @@ internal sealed partial class SystemConfigurationForm : Form
 
         var knownApps = _appList.Items.Cast<string>().ToHashSet(StringComparer.OrdinalIgnoreCase);
         var addedApps = apps.Where(knownApps.Add).ToList();
-        _appList.Items.AddRange(addedApps.Cast<object>().ToArray());
+        _appList.Items.AddRange(addedApps.ToArray());
         UpdateSelectAllBoxes();
 
         // Example: 5 hosts with 3 added and 2 apps with 1 added give 2 + 1 = 3 already present.
@@ -1083,7 +1083,7 @@ internal sealed partial class SystemConfigurationForm : Form
         // stops OnProfileSelected from reloading a profile over the screen meanwhile.
         _loadingProfile = true;
         _profileCombo.Items.Clear();
-        _profileCombo.Items.AddRange(_profiles.Select(profile => profile.Name).Cast<object>().ToArray());
+        _profileCombo.Items.AddRange(_profiles.Select(profile => profile.Name).ToArray());
         _profileCombo.Items.Add(NewProfileItem);
         // SelectedItem is matched by Equals, which is case-sensitive. _currentProfile is always
         // taken from a stored name, so it matches.
@@ -1331,10 +1331,10 @@ internal sealed partial class SystemConfigurationForm : Form
     private void ApplySettingsToUi(ProfileSettings? settings)
     {
         _urlList.Items.Clear();
-        _urlList.Items.AddRange(settings.Urls.Cast<object>().ToArray());
+        _urlList.Items.AddRange(settings.Urls.ToArray());
         _appList.Items.Clear();
         // A profile's Apps may be null, as where the list is edited.
-        _appList.Items.AddRange((settings.Apps ?? []).Cast<object>().ToArray());
+        _appList.Items.AddRange((settings.Apps ?? []).ToArray());
         UpdateSelectAllBoxes();
 
         _blockUnsupportedBrowsers.Checked = settings.BlockUnsupportedBrowsers;

@@ -394,16 +394,16 @@ internal sealed class TrayPopup : Form
             _websites.ShowMessage("The file could not be read: " + ex.Message);
             return;
         }
-        var added = WebFilterList.TryAddMany(hosts, out var count, out var skipped, out var error);
-        Report(_websites, added, count, skipped, error);
+        var done = WebFilterList.TryAddMany(hosts, out var added, out var skipped, out var error);
+        Report(_websites, done, added, skipped, error);
     }
 
     private void AddApps()
     {
         using var dialog = new OpenFileDialog { Title = "Add apps", Filter = "Programs (*.exe)|*.exe", Multiselect = true };
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        var added = WebFilterList.TryAddApps(dialog.FileNames, out var count, out var skipped, out var error);
-        Report(_apps, added, count, skipped, error);
+        var done = WebFilterList.TryAddApps(dialog.FileNames, out var added, out var skipped, out var error);
+        Report(_apps, done, added, skipped, error);
     }
 
     private static void Report(ListSheet sheet, bool done, int added, int skipped, string? error) =>
