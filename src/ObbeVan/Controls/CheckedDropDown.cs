@@ -49,7 +49,7 @@ internal sealed class CheckedDropDown : ComboBox
     {
         // Before the first open, the pending selection stands in.
         get => _content is null
-            ? (IReadOnlyList<string>)(_pendingSelection ?? Array.Empty<string>()).ToArray()
+            ? (_pendingSelection ?? Array.Empty<string>()).ToArray()
             : new List<string>(_selection());
         set
         {

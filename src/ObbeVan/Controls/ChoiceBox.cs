@@ -133,9 +133,9 @@ internal sealed class ChoiceBox : Control
         var glyphArea = this.LogicalToDeviceUnits(10);
         using (var font = AppFonts.Create(this.LogicalToDeviceUnits(13)))
         {
-            var showing = Value is null;
-            PopupTheme.DrawText(g, showing ? EmptyText : Value, font,
-                showing || !Enabled ? PopupTheme.Placeholder : PopupTheme.Text,
+            var empty = Value is null;
+            PopupTheme.DrawText(g, empty ? EmptyText : Value, font,
+                empty || !Enabled ? PopupTheme.Placeholder : PopupTheme.Text,
                 new RectangleF(inset, 0, Width - inset * 2 - glyphArea - this.LogicalToDeviceUnits(8), Height),
                 StringAlignment.Near, StringAlignment.Center, ellipsis: true);
 

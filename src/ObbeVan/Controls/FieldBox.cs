@@ -70,7 +70,7 @@ internal sealed class FieldBox : Control
     protected override void OnLayout(LayoutEventArgs levent)
     {
         base.OnLayout(levent);
-        // Font tracks the monitor: the shared 13pt face at the form's own DPI.
+        // Font tracks the monitor: the shared 13 px face at the form's own DPI.
         if (_font is null || _fontDpi != this.DeviceDpi)
         {
             var old = _font;

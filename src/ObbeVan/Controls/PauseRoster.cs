@@ -41,10 +41,10 @@ internal sealed class PauseRoster : Control
         // activeSlot is 1-based. Anything outside the rows means no row is counting.
         _activeIndex = activeSlot >= 1 && activeSlot <= _rows ? activeSlot - 1 : -1;
         // The slot that is counting is one of the used ones.
-        int unspent = _activeIndex >= 0 ? used - 1 : used;
+        int spent = _activeIndex >= 0 ? used - 1 : used;
         // With 2 used and slot 2 live, _spent is 1: row 1 shows zero struck out, row 2 counts down
         // and row 3 shows the full pause duration.
-        _spent = Math.Clamp(unspent, 0, _rows);
+        _spent = Math.Clamp(spent, 0, _rows);
         // A negative remainder shows as zero.
         _activeRemaining = activeRemaining < TimeSpan.Zero ? TimeSpan.Zero : activeRemaining;
         Invalidate();
@@ -76,14 +76,14 @@ internal sealed class PauseRoster : Control
             string time = active
                 ? Format(SessionClock.WholeSeconds(_activeRemaining))
                 : spent ? Format(0) : Format(_minutes * 60);
-            Color value = active
+            Color color = active
                 ? PopupTheme.Orange
                 : (spent ? PopupTheme.Muted : PopupTheme.Text);
             PopupTheme.DrawText(
-                g, $"Pause {i + 1}", body, value, row,
+                g, $"Pause {i + 1}", body, color, row,
                 StringAlignment.Near, StringAlignment.Center);
             PopupTheme.DrawText(
-                g, time, spent ? struck : body, value, row,
+                g, time, spent ? struck : body, color, row,
                 StringAlignment.Far, StringAlignment.Center);
             g.FillRectangle(line, 0, top + rowHeight - rule, Width, rule);
         }

@@ -63,7 +63,7 @@ internal sealed class PopupMenu : ContextMenuStrip
             ForeColor = PopupTheme.Muted,
             Margin = new Padding(0, 4, 0, 0),
             Padding = new Padding(4, 6, 4, 2),
-            TextAlign = System.Drawing.ContentAlignment.MiddleLeft,
+            TextAlign = ContentAlignment.MiddleLeft,
             Enabled = false,
         };
 
@@ -99,10 +99,10 @@ internal sealed class PopupMenu : ContextMenuStrip
         // Items are snapshotted first, since removing from Items while enumerating it would break
         // the loop. Only menu items go; the version label stays. Removed items are disposed, so
         // references returned by AddItem are dead afterwards.
-        foreach (var dynamic in Items.OfType<ToolStripMenuItem>().ToList())
+        foreach (var item in Items.OfType<ToolStripMenuItem>().ToList())
         {
-            Items.Remove(dynamic);
-            dynamic.Dispose();
+            Items.Remove(item);
+            item.Dispose();
         }
     }
 
@@ -112,12 +112,12 @@ internal sealed class PopupMenu : ContextMenuStrip
     {
         // This is a font size in device pixels, e.g. 13 at 96 DPI and about 20 at 144 DPI. Fonts
         // are rebuilt only when this size changes.
-        int dpi = owner.LogicalToDeviceUnits(13);
-        if (_font is null || _smallFont is null || Math.Abs(_font.Size - dpi) > 0.01f)
+        int fontSize = owner.LogicalToDeviceUnits(13);
+        if (_font is null || _smallFont is null || Math.Abs(_font.Size - fontSize) > 0.01f)
         {
             var oldFont = _font;
             var oldSmallFont = _smallFont;
-            _font = AppFonts.Create(dpi);
+            _font = AppFonts.Create(fontSize);
             _smallFont = AppFonts.Create(owner.LogicalToDeviceUnits(11));
             Font = _font;
             _version.Font = _smallFont;
