@@ -142,14 +142,9 @@ internal sealed class Account
             // earlier run yields a remembered account even when the library cannot restore it
             // offline.
             var user = new SessionStore().LoadSession()?.User;
-            switch (user?.Id)
-            {
-                // Only a session whose user has an id is remembered. A missing or unreadable file
-                // leaves nobody remembered.
-                case { } id:
-                    Remember(id, user.Email);
-                    break;
-            }
+            // Only a session whose user has an id is remembered. A missing or unreadable file
+            // leaves nobody remembered.
+            if (user?.Id is { } id) Remember(id, user.Email);
         }
 
         if (AppConfig.Supabase is { } settings)

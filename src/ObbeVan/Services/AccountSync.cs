@@ -16,7 +16,8 @@ using RealtimeChannel = Supabase.Realtime.RealtimeChannel;
 /// sites and the Short-Form Content Filter of this computer. The state is kept in a single row of the account, and the
 /// site list is merged against the list that was last agreed with the account, so sites added or removed on either side
 /// are both kept.
-internal sealed partial class AccountSync {
+internal sealed partial class AccountSync
+{
     /// How often the account is checked while no realtime channel is listening.
     private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(30);
 
@@ -208,13 +209,13 @@ internal sealed partial class AccountSync {
         // What it holds before and what this computer has done since, the two together are the list that is wanted, and what another computer has taken takes
         // part as it is. One added here and also already in the account is not added twice, and one left withdrawn while another had it is not brought back.
         var remote = row["sites"] is JsonArray column ? NormalizeSites(column.Select(Text).OfType<string>()) : [];
-        var base0 = _file.Sites ?? [];
-        // Three-way merge against the last agreed list in base0. A local site is kept when it is
+        var agreed = _file.Sites ?? [];
+        // Three-way merge against the last agreed list. A local site is kept when it is
         // new here or the account still has it, and an account site is added when it is new there.
         // Example: base {a,b}, local {a,c}, remote {b,d} gives {c,d}. The a removed elsewhere and
         // the b removed here both stay removed. With an empty base, as after linking another
         // account, this is the plain union.
-        var sites = NormalizeSites(LocalSites().Where(site => !base0.Contains(site) || remote.Contains(site)).Concat(remote.Where(site => !base0.Contains(site))));
+        var sites = NormalizeSites(LocalSites().Where(site => !agreed.Contains(site) || remote.Contains(site)).Concat(remote.Where(site => !agreed.Contains(site))));
 
         // The merged list replaces this computer's own where they differ.
         if (!SameSites(sites, LocalSites())) WebFilterList.TakeOverUrls(sites);

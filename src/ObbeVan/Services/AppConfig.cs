@@ -6,7 +6,6 @@ namespace ObbeVan.Services;
 
 internal sealed record SupabaseSettings(string Url, string PublishableKey);
 
-
 /// <summary>
 /// Loaded once, in the static constructor. A missing file, a read error or bad JSON only logs and
 /// leaves both Supabase and WebsiteUrl null.
@@ -52,7 +51,6 @@ internal static class AppConfig
         public SupabaseSection? Supabase { get; set; }
         public string? WebsiteUrl { get; set; }
     }
-
 
     private sealed class SupabaseSection
     {

@@ -10,7 +10,7 @@ namespace ObbeVan.Services;
 /// </summary>
 internal static class AppPassword
 {
-        public const int MinLength = 4;
+    public const int MinLength = 4;
     private const int Iterations = 200_000;
     private const int SaltSize = 16;
     private const int HashSize = 32;
@@ -28,11 +28,11 @@ internal static class AppPassword
     /// </summary>
     public static bool IsRequired => IsSet && (Account.Instance.IsStarted ? Account.Instance.IsSignedIn : Account.HasStoredSession);
 
-        /// <summary>
-        /// With no password set, every input passes. A malformed stored value rejects every input
-        /// instead of throwing.
-        /// </summary>
-        public static bool Verify(string password)
+    /// <summary>
+    /// With no password set, every input passes. A malformed stored value rejects every input
+    /// instead of throwing.
+    /// </summary>
+    public static bool Verify(string password)
     {
         if (_stored is null)
             return true;
@@ -48,7 +48,7 @@ internal static class AppPassword
             var candidate = Hash(password, salt, iterations, expected.Length);
             // The comparison time does not depend on how many bytes match.
             return CryptographicOperations.FixedTimeEquals(candidate, expected);
-                    }
+        }
         catch (FormatException)
         {
             return false;

@@ -6,8 +6,8 @@ namespace ObbeVan.Services;
 
 internal static class AppProtocol
 {
-        public const string Scheme = "obbevan";
-                            
+    public const string Scheme = "obbevan";
+
     /// <summary>
     /// Registering under HKCU\Software\Classes needs no admin rights. The empty "URL Protocol"
     /// value marks the key as a link protocol, and "%1" passes the whole link as one quoted
@@ -19,7 +19,7 @@ internal static class AppProtocol
         var exe = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "ObbeVan.exe");
         try
         {
-            using var key = Registry.CurrentUser.CreateSubKey("Software\\Classes\\obbevan")!;
+            using var key = Registry.CurrentUser.CreateSubKey("Software\\Classes\\" + Scheme)!;
             key.SetValue(string.Empty, "URL:ObbeVan");
             key.SetValue("URL Protocol", string.Empty);
             using (var icon = key.CreateSubKey("DefaultIcon")!)

@@ -59,7 +59,7 @@ internal sealed class AppUpdater
     public bool IsChecking { get; private set; }
     public event EventHandler? Changed;
     public event EventHandler? InstallerStarted;
-        private AppUpdater()
+    private AppUpdater()
     {
         _timer = new System.Windows.Forms.Timer { Interval = (int)TimeSpan.FromHours(1).TotalMilliseconds };
         var saved = Load();
@@ -239,7 +239,7 @@ internal sealed class AppUpdater
     private static Uri WebsiteUri(string path) => new(new Uri(AppConfig.WebsiteUrl!), path);
 
     private static bool IsNewer(Version version) => Normalize(version) > CurrentVersion;
-                                                   
+
     private static Version Normalize(Version v) => new(Math.Max(0, v.Major), Math.Max(0, v.Minor),
         Math.Max(0, v.Build), Math.Max(0, v.Revision));
 
@@ -252,8 +252,8 @@ internal sealed class AppUpdater
         Timeout = TimeSpan.FromMinutes(5),
         DefaultRequestHeaders =
         {
-           UserAgent = { new ProductInfoHeaderValue("ObbeVan", Display(CurrentVersion)) },
-            CacheControl = new CacheControlHeaderValue { NoCache = true }                 
+            UserAgent = { new ProductInfoHeaderValue("ObbeVan", Display(CurrentVersion)) },
+            CacheControl = new CacheControlHeaderValue { NoCache = true }
         }
     };
 

@@ -12,13 +12,13 @@ namespace ObbeVan.Services;
 /// </summary>
 internal static class BrowserExtension
 {
-        public const string HostName = "com.obbevan.contentfilter";
+    public const string HostName = "com.obbevan.contentfilter";
 
-        public const string ExtensionId = "YOUR_EXTENSION_ID";
+    public const string ExtensionId = "YOUR_EXTENSION_ID";
 
     private const string HostExe = "ObbeVan.NativeHost.exe";
 
-        private static readonly string[] BrowserKeys =
+    private static readonly string[] BrowserKeys =
     {
         @"Software\Google\Chrome\NativeMessagingHosts",
         @"Software\Microsoft\Edge\NativeMessagingHosts",
@@ -31,7 +31,7 @@ internal static class BrowserExtension
     private static readonly string ManifestPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "ObbeVan", "native-host.json");
-    
+
     public static void RegisterNativeHost()
     {
         var host = Path.Combine(AppContext.BaseDirectory, HostExe);
@@ -54,9 +54,9 @@ internal static class BrowserExtension
             }, new JsonSerializerOptions { WriteIndented = true }));
             // Keys are created even for browsers that are not installed. An exception on one key
             // stops the remaining ones.
-            foreach (var key in BrowserKeys)
-            using (var registry = Registry.CurrentUser.CreateSubKey(key + "\\" + HostName)!)
-                registry.SetValue(string.Empty, ManifestPath);
+            foreach (var path in BrowserKeys)
+                using (var key = Registry.CurrentUser.CreateSubKey(path + "\\" + HostName)!)
+                    key.SetValue(string.Empty, ManifestPath);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Security.SecurityException)
         {

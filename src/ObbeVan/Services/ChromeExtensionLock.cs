@@ -124,7 +124,7 @@ internal static class ChromeExtensionLock
             {
                 // Only a DWORD with a nonzero value counts. A missing key, a missing value or
                 // another type reads as not unlocked.
-                using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(OwnKey))
+                using (var key = Registry.CurrentUser.OpenSubKey(OwnKey))
                     return key?.GetValue(UnlockedValue) is int v && v != 0;
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is SecurityException)
@@ -373,11 +373,9 @@ internal static class ChromeExtensionLock
     /// </summary>
     private static List<string> OwnValueNames(RegistryKey forcelist)
     {
-        var found = new List<string>();
         // Collected before the callers delete values from the same key.
-        found.AddRange(forcelist.GetValueNames()
-            .Where(name => forcelist.GetValue(name) is string text && KnownIds.Any(id => NamesExtension(text.Trim(), id))));
-        return found;
+        return forcelist.GetValueNames()
+            .Where(name => forcelist.GetValue(name) is string text && KnownIds.Any(id => NamesExtension(text.Trim(), id))).ToList();
     }
 
     /// <summary>
@@ -401,7 +399,7 @@ internal static class ChromeExtensionLock
         {
             // Creates OwnKey if it is missing. A failure here only loses the remembered choice;
             // the policy change has already been made.
-            using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(OwnKey);
+            using var key = Registry.CurrentUser.CreateSubKey(OwnKey);
             if (unlocked)
                 key.SetValue(UnlockedValue, 1, RegistryValueKind.DWord);
             else

@@ -29,7 +29,7 @@ internal static class ContentFilterCleanup
         // on a thread-pool task, and its outcome is only logged.
         WindowsProxy.Restore();
         RemoveRootCertificate();
-        System.Threading.Tasks.Task.Run(RemoveWebViewData);
+        Task.Run(RemoveWebViewData);
     }
 
     private static void RemoveWebViewData()

@@ -37,7 +37,7 @@ internal sealed class SegmentGuard : IDisposable
     /// </summary>
     private volatile SegmentRule[] _rules = [];
     private bool _browserInUse;
-    private string _blockedSites = string.Empty;
+    private string _loggedSites = string.Empty;
 
     public static SegmentGuard Instance { get; } = new();
 
@@ -47,27 +47,26 @@ internal sealed class SegmentGuard : IDisposable
     /// </summary>
     public void Apply(IEnumerable<SegmentRule> rules)
     {
-        List<SegmentRule> enforceable = [.. rules.Where(rule => Problem(rule) is null)];
-        SegmentRule[] definitions = [.. enforceable];
+        SegmentRule[] enforceable = [.. rules.Where(rule => Problem(rule) is null)];
         // Log only when rules go from none to some or back, not on every call with the same kind
         // of list.
-        if (definitions.Length > 0 && _rules.Length == 0)
+        if (enforceable.Length > 0 && _rules.Length == 0)
         {
             Log.Info(
                 "Rules actief: "
-                + string.Join("; ", definitions.Select(Describe))
+                + string.Join("; ", enforceable.Select(Describe))
                 + ".");
         }
-        else if (definitions.Length == 0 && _rules.Length > 0)
+        else if (enforceable.Length == 0 && _rules.Length > 0)
         {
             Log.Info("Rules staan uit.");
         }
 
-        _rules = definitions;
+        _rules = enforceable;
 
         // The thread is never stopped for an empty list. Its next scan sees no rules and releases
         // the browser sites.
-        if (definitions.Length > 0) Start();
+        if (enforceable.Length > 0) Start();
     }
 
     /// <summary>
@@ -238,7 +237,7 @@ internal sealed class SegmentGuard : IDisposable
             {
                 BrowserMonitor.Instance.ApplyRules([], urlWatching: false);
                 _browserInUse = false;
-                _blockedSites = string.Empty;
+                _loggedSites = string.Empty;
             }
 
             return;
@@ -329,9 +328,9 @@ internal sealed class SegmentGuard : IDisposable
 
         string summary = string.Join(", ", blockedSites);
         // Logs only when the blocked list changes, not every second.
-        if (summary != _blockedSites)
+        if (summary != _loggedSites)
         {
-            _blockedSites = summary;
+            _loggedSites = summary;
             Log.Info(summary.Length > 0
                 ? "Rules blokkeren nu: " + summary + "."
                 : "Rules blokkeren nu geen websites.");

@@ -150,10 +150,7 @@ internal sealed class Session
             return;
         }
 
-        // This is the same object as _profile, so the new list replaces the current profile's own
-        // list.
-        var snapshot = _profile;
-        snapshot.Urls = [.. urls];
+        _profile.Urls = [.. urls];
 
         // The same condition under which FollowSchedule enforces the full site list.
         if (_started && !_locked && !IsPaused && _inTimeBlock && _limitReached)
@@ -170,8 +167,7 @@ internal sealed class Session
             return;
         }
 
-        var snapshot = _profile;
-        snapshot.Apps = [.. apps];
+        _profile.Apps = [.. apps];
 
         // The same condition as in UseUrls: the programs are closed at once while the filter is in effect.
         if (_started && !_locked && !IsPaused && _inTimeBlock && _limitReached)

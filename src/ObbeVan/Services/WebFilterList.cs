@@ -48,8 +48,8 @@ internal static class WebFilterList
             return false;
         }
 
-        var @file = ProfileStore.Load();
-        var profile = ResolveProfile(@file);
+        var file = ProfileStore.Load();
+        var profile = ResolveProfile(file);
         // One site has several encodings: with or without www, and trailing
         // slashes, which WebFilter.NormalizeHost drops, are the same host.
         // Without this, facebook.com and www.facebook.com could both be saved,
@@ -61,7 +61,7 @@ internal static class WebFilterList
             return false;
         }
         profile.Urls.Add(host);
-        return Commit(@file, profile, BlocklistKind.Url, [host], added: true, out error);
+        return Commit(file, profile, BlocklistKind.Url, [host], added: true, out error);
     }
 
     // Importing a site list: adds every usable address, skips the ones already
@@ -84,8 +84,8 @@ internal static class WebFilterList
             return false;
         }
 
-        var @file = ProfileStore.Load();
-        var profile = ResolveProfile(@file);
+        var file = ProfileStore.Load();
+        var profile = ResolveProfile(file);
         var fresh = new List<string>();
         foreach (var host in hosts)
         {
@@ -102,13 +102,13 @@ internal static class WebFilterList
             error = null;
             return true;
         }
-        return Commit(@file, profile, BlocklistKind.Url, fresh, added: true, out error);
+        return Commit(file, profile, BlocklistKind.Url, fresh, added: true, out error);
     }
 
     public static bool TryRemove(string host, out string? error)
     {
-        var @file = ProfileStore.Load();
-        var profile = ResolveProfile(@file);
+        var file = ProfileStore.Load();
+        var profile = ResolveProfile(file);
         var removed = profile.Urls
             .Where(url => string.Equals(url, host, StringComparison.OrdinalIgnoreCase))
             .ToList();
@@ -119,7 +119,7 @@ internal static class WebFilterList
             return true;
         }
         profile.Urls.RemoveAll(url => string.Equals(url, host, StringComparison.OrdinalIgnoreCase));
-        return Commit(@file, profile, BlocklistKind.Url, removed, added: false, out error);
+        return Commit(file, profile, BlocklistKind.Url, removed, added: false, out error);
     }
 
     // Programs to close while a session is running, added from a picked .exe.
@@ -139,31 +139,31 @@ internal static class WebFilterList
             return false;
         }
 
-        var @file = ProfileStore.Load();
-        var profile = ResolveProfile(@file);
+        var file = ProfileStore.Load();
+        var profile = ResolveProfile(file);
         // Created here so an add to a profile without a list can go ahead.
         profile.Apps ??= [];
 
-        var added_ = new List<string>();
+        var newApps = new List<string>();
         foreach (var path in fresh)
         {
             if (profile.Apps.Contains(path, StringComparer.OrdinalIgnoreCase)) { skipped++; continue; }
             profile.Apps.Add(path);
-            added_.Add(path);
+            newApps.Add(path);
         }
-        added = added_.Count;
+        added = newApps.Count;
         if (added == 0)
         {
             error = null;
             return true;
         }
-        return Commit(@file, profile, BlocklistKind.App, added_, added: true, out error);
+        return Commit(file, profile, BlocklistKind.App, newApps, added: true, out error);
     }
 
     public static bool TryRemoveApp(string path, out string? error)
     {
-        var @file = ProfileStore.Load();
-        var profile = ResolveProfile(@file);
+        var file = ProfileStore.Load();
+        var profile = ResolveProfile(file);
         profile.Apps ??= [];
         var removed = profile.Apps
             .Where(app => string.Equals(app, path, StringComparison.OrdinalIgnoreCase))
@@ -174,7 +174,7 @@ internal static class WebFilterList
             return true;
         }
         profile.Apps.RemoveAll(app => string.Equals(app, path, StringComparison.OrdinalIgnoreCase));
-        return Commit(@file, profile, BlocklistKind.App, removed, added: false, out error);
+        return Commit(file, profile, BlocklistKind.App, removed, added: false, out error);
     }
 
     // Addresses of the selected profile.
@@ -187,10 +187,10 @@ internal static class WebFilterList
     // False when the file could not be saved.
     public static bool TakeOverUrls(IReadOnlyList<string> hosts)
     {
-        var @file = ProfileStore.Load();
+        var file = ProfileStore.Load();
         // The selected profile, not the shown one: the account's list goes to the selected profile
         // even while the editor shows another.
-        var profile = SelectedProfile(@file);
+        var profile = SelectedProfile(file);
         // Upper/lower case and a www that is not there are not differences to
         // act on: the site is already blocked in the encoding it was saved in.
         var removed = profile.Urls.Where(url => hosts.All(host => !WebFilter.SameSite(url, host))).ToList();
@@ -201,8 +201,8 @@ internal static class WebFilterList
         profile.Urls.RemoveAll(removed.Contains);
         profile.Urls.AddRange(added);
         // Makes the next load resolve to this profile when the file had no selection.
-        @file.Selected ??= profile.Name;
-        try { ProfileStore.Save(@file); }
+        file.Selected ??= profile.Name;
+        try { ProfileStore.Save(file); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             Log.Info("Kon de webadressen uit het account niet opslaan: " + ex.Message);
@@ -220,29 +220,29 @@ internal static class WebFilterList
 
     // The saved selection first, then the running session's profile, then the
     // first one; a profile is created when the file has none.
-    private static ProfileSettings SelectedProfile(ProfileFile @file)
+    private static ProfileSettings SelectedProfile(ProfileFile file)
     {
         // ShownProfileName is not considered here, unlike ResolveProfile.
-        foreach (var name in (string?[])[@file.Selected, Session.Instance.ProfileName])
+        foreach (var name in (string?[])[file.Selected, Session.Instance.ProfileName])
         {
             if (string.IsNullOrWhiteSpace(name)) continue;
-            var existing = @file.Profiles.Find(profile => string.Equals(profile.Name, name, StringComparison.OrdinalIgnoreCase));
+            var existing = file.Profiles.Find(profile => string.Equals(profile.Name, name, StringComparison.OrdinalIgnoreCase));
             if (existing is not null) return existing;
         }
-        var first = @file.Profiles.FirstOrDefault();
+        var first = file.Profiles.FirstOrDefault();
         if (first is not null) return first;
         // Created only in memory. It reaches the file only when a later save writes it.
         var created = new ProfileSettings { Name = "profiel 1" };
-        @file.Profiles.Add(created);
+        file.Profiles.Add(created);
         return created;
     }
 
     // Writes the profile and pushes it to the running session immediately.
-    private static bool Commit(ProfileFile @file, ProfileSettings profile, BlocklistKind kind, IReadOnlyList<string> items, bool added, out string? error)
+    private static bool Commit(ProfileFile file, ProfileSettings profile, BlocklistKind kind, IReadOnlyList<string> items, bool added, out string? error)
     {
         // Saving the selection makes the next load resolve to the same profile.
-        if (string.IsNullOrWhiteSpace(@file.Selected)) @file.Selected = profile.Name;
-        try { ProfileStore.Save(@file); }
+        if (string.IsNullOrWhiteSpace(file.Selected)) file.Selected = profile.Name;
+        try { ProfileStore.Save(file); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             Log.Info("Kon de blocklist niet opslaan: " + ex.Message);
@@ -264,12 +264,12 @@ internal static class WebFilterList
         return true;
     }
 
-    private static ProfileSettings ResolveProfile(ProfileFile @file)
+    private static ProfileSettings ResolveProfile(ProfileFile file)
     {
-        foreach (var name in ((string?[])[ShownProfileName, @file.Selected, Session.Instance.ProfileName]))
+        foreach (var name in ((string?[])[ShownProfileName, file.Selected, Session.Instance.ProfileName]))
         {
             if (string.IsNullOrWhiteSpace(name)) continue;
-            var existing = @file.Profiles.Find(profile => string.Equals(profile.Name, name, StringComparison.OrdinalIgnoreCase));
+            var existing = file.Profiles.Find(profile => string.Equals(profile.Name, name, StringComparison.OrdinalIgnoreCase));
             if (existing is not null) return existing;
             // Only the shown profile is recreated. A stale selected or session name falls through
             // to the next candidate.
@@ -277,13 +277,13 @@ internal static class WebFilterList
             // The shown profile lost its file entry (a cloud profile that was not yet
             // applied); recreate it instead of silently writing to another one.
             var recreated = new ProfileSettings { Name = name };
-            @file.Profiles.Add(recreated);
+            file.Profiles.Add(recreated);
             return recreated;
         }
-        var first = @file.Profiles.FirstOrDefault();
+        var first = file.Profiles.FirstOrDefault();
         if (first is not null) return first;
         var created = new ProfileSettings { Name = "profiel 1" };
-        @file.Profiles.Add(created);
+        file.Profiles.Add(created);
         return created;
     }
 }
