@@ -136,3 +136,5 @@ internal sealed class SheetList : Control
         }
     }
 }
+
+internal sealed record SheetListItem(string Key, string Display, string? Tip = null);

@@ -99,5 +99,3 @@ internal sealed class SheetCurtain : Control
         _over = null;
     }
 }
-
-internal sealed record SheetListItem(string Key, string Display, string? Tip = null);
