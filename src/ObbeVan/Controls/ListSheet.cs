@@ -125,11 +125,11 @@ internal sealed class ListSheet : Control
         if (Width <= 0 || Height <= 0) return;
 
         int pad = this.LogicalToDeviceUnits(PadX);
-        int pady = this.LogicalToDeviceUnits(PadY);
+        int padY = this.LogicalToDeviceUnits(PadY);
         int inner = Width - pad * 2;
         int row = this.LogicalToDeviceUnits(40);
         // Below the close X, which shares the title's row.
-        int top = pady + this.LogicalToDeviceUnits(HeadHeight) + this.LogicalToDeviceUnits(16);
+        int top = padY + this.LogicalToDeviceUnits(HeadHeight) + this.LogicalToDeviceUnits(16);
         if (_field is not null)
         {
             int button = this.LogicalToDeviceUnits(72);
@@ -147,7 +147,7 @@ internal sealed class ListSheet : Control
         top += row;
         using Graphics g = CreateGraphics();
         using Font body = AppFonts.Create(this.LogicalToDeviceUnits(13));
-        using Font hint = AppFonts.Create(this.LogicalToDeviceUnits(12));
+        using Font hintFont = AppFonts.Create(this.LogicalToDeviceUnits(12));
         // A note sits between the field and the list; with none, the list starts as it would.
         _messageBounds = RectangleF.Empty;
         if (_message.Length > 0)
@@ -164,7 +164,7 @@ internal sealed class ListSheet : Control
         int listTop = top + this.LogicalToDeviceUnits(14);
         // The bottom edge moves upward: the link first, then the hint, and the list fills whatever
         // is left.
-        float bottom = Height - pady;
+        float bottom = Height - padY;
         // The link line sits at the bottom of the sheet.
         _linkBounds = RectangleF.Empty;
         if (_linkText is not null)
@@ -179,7 +179,7 @@ internal sealed class ListSheet : Control
         _hintBounds = RectangleF.Empty;
         if (_hint.Length > 0)
         {
-            float height = g.MeasureString(_hint, hint, inner).Height;
+            float height = g.MeasureString(_hint, hintFont, inner).Height;
             _hintBounds = new RectangleF(pad, bottom - height, inner, height);
             bottom = _hintBounds.Top - this.LogicalToDeviceUnits(12);
         }
@@ -254,14 +254,14 @@ internal sealed class ListSheet : Control
         g.Clear(PopupTheme.Card);
 
         int pad = this.LogicalToDeviceUnits(PadX);
-        int pady = this.LogicalToDeviceUnits(PadY);
+        int padY = this.LogicalToDeviceUnits(PadY);
         using (Font heading = AppFonts.CreateMedium(this.LogicalToDeviceUnits(15)))
         {
             PopupTheme.DrawText(
                 g, _title, heading, PopupTheme.Text,
                 new RectangleF(
                     pad,
-                    pady,
+                    padY,
                     CloseBounds.Left - pad,
                     this.LogicalToDeviceUnits(HeadHeight)));
         }
@@ -317,8 +317,8 @@ internal sealed class ListSheet : Control
         {
             // A square HeadHeight on each side at the top right inside the padding. It shares the
             // title's row, and the title is clipped at its left edge.
-            int size = this.LogicalToDeviceUnits(ListSheet.HeadHeight);
-            return new Rectangle(Width - this.LogicalToDeviceUnits(ListSheet.PadX) - size, this.LogicalToDeviceUnits(ListSheet.PadY), size, size);
+            int size = this.LogicalToDeviceUnits(HeadHeight);
+            return new Rectangle(Width - this.LogicalToDeviceUnits(PadX) - size, this.LogicalToDeviceUnits(PadY), size, size);
         }
     }
 }

@@ -145,12 +145,12 @@ internal sealed class LoginSheet : Control
         if (Width <= 0 || Height <= 0) return;
 
         int pad = this.LogicalToDeviceUnits(PadX);
-        int pady = this.LogicalToDeviceUnits(PadY);
+        int padY = this.LogicalToDeviceUnits(PadY);
         int inner = Width - pad * 2;
         int row = this.LogicalToDeviceUnits(RowHeight);
         int label = this.LogicalToDeviceUnits(LabelHeight);
 
-        int top = pady + this.LogicalToDeviceUnits(HeadHeight);
+        int top = padY + this.LogicalToDeviceUnits(HeadHeight);
         _subtitleBounds = new RectangleF(pad, top, inner, this.LogicalToDeviceUnits(PadY));
         // Vertical gaps reuse the PadY and PadX values, so changing either constant moves the
         // whole form.
@@ -252,12 +252,12 @@ internal sealed class LoginSheet : Control
         g.Clear(PopupTheme.Card);
 
         int pad = this.LogicalToDeviceUnits(PadX);
-        int pady = this.LogicalToDeviceUnits(PadY);
+        int padY = this.LogicalToDeviceUnits(PadY);
         using (Font heading = AppFonts.CreateMedium(this.LogicalToDeviceUnits(15)))
         {
             PopupTheme.DrawText(
                 g, "Login", heading, PopupTheme.Text,
-                new RectangleF(pad, pady, CloseBounds.Left - pad, this.LogicalToDeviceUnits(HeadHeight)));
+                new RectangleF(pad, padY, CloseBounds.Left - pad, this.LogicalToDeviceUnits(HeadHeight)));
         }
         Rectangle close = CloseBounds;
         float hover = _closeHover.Value;
@@ -272,7 +272,7 @@ internal sealed class LoginSheet : Control
 
         using Font body = AppFonts.Create(this.LogicalToDeviceUnits(13));
         using Font bold = AppFonts.CreateMedium(this.LogicalToDeviceUnits(13));
-        PopupTheme.DrawText(g, LoginSheet.Subtitle, body, PopupTheme.Muted, _subtitleBounds);
+        PopupTheme.DrawText(g, Subtitle, body, PopupTheme.Muted, _subtitleBounds);
 
         DrawDivider(g, body);
 
@@ -313,34 +313,34 @@ internal sealed class LoginSheet : Control
 
     private void DrawSignUp(Graphics g, Font body, Font bold)
     {
-        RectangleF line = _signUpBounds;
+        RectangleF link = _signUpBounds;
         // The question is measured again with the same font so that it ends exactly where the link
         // begins.
         float questionWidth = PopupTheme.MeasureText(g, SignUpQuestion, body).Width;
         PopupTheme.DrawText(
             g, SignUpQuestion, body, PopupTheme.Muted,
-            new RectangleF(line.Left - questionWidth, line.Top, questionWidth, line.Height),
+            new RectangleF(link.Left - questionWidth, link.Top, questionWidth, link.Height),
             StringAlignment.Near, StringAlignment.Center, ellipsis: false);
 
         PopupTheme.DrawText(
-            g, SignUpLink, bold, PopupTheme.Text, line,
+            g, SignUpLink, bold, PopupTheme.Text, link,
             StringAlignment.Near, StringAlignment.Center, ellipsis: false);
-        // Half the line height below the centre puts the rule at the bottom of the text line. Its
+        // Half the link height below the centre puts the rule at the bottom of the text line. Its
         // colour fades from the placeholder to the text colour with hover.
-        float baseline = line.Top + (line.Height / 2f) + (bold.GetHeight(g) / 2f);
+        float baseline = link.Top + (link.Height / 2f) + (bold.GetHeight(g) / 2f);
         using Pen rule = new(
             PopupTheme.Blend(PopupTheme.Placeholder, PopupTheme.Text, _signUpHover.Value),
             Math.Max(1, this.LogicalToDeviceUnits(1)));
-        g.DrawLine(rule, line.Left, baseline, line.Right, baseline);
+        g.DrawLine(rule, link.Left, baseline, link.Right, baseline);
     }
 
     private Rectangle CloseBounds
     {
         get
         {
-            int size = this.LogicalToDeviceUnits(LoginSheet.HeadHeight);
+            int size = this.LogicalToDeviceUnits(HeadHeight);
             return new Rectangle(
-                Width - this.LogicalToDeviceUnits(LoginSheet.PadX) - size, this.LogicalToDeviceUnits(LoginSheet.PadY), size, size);
+                Width - this.LogicalToDeviceUnits(PadX) - size, this.LogicalToDeviceUnits(PadY), size, size);
         }
     }
 }

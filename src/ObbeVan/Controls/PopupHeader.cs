@@ -398,22 +398,22 @@ internal sealed class PopupHeader : Control
         }
 
         // The silhouette is designed on a 60-unit circle. A 36 px avatar gives 0.6 px per unit.
-        var design = circle.Width / 60f;
+        var unit = circle.Width / 60f;
         using var grey = new SolidBrush(PopupTheme.Muted);
         using var clipPath = new GraphicsPath();
         clipPath.AddEllipse(circle);
         var saved = g.Save();
         g.SetClip(clipPath);
-        g.FillEllipse(grey, circle.Left + 19f * design, circle.Top + 12f * design, 22f * design, 22f * design);
+        g.FillEllipse(grey, circle.Left + 19f * unit, circle.Top + 12f * unit, 22f * unit, 22f * unit);
         using var shoulders = new GraphicsPath();
-        shoulders.AddBezier(circle.Left + 8f * design, circle.Top + 56f * design,
-            circle.Left + 10f * design, circle.Top + 44f * design,
-            circle.Left + 19f * design, circle.Top + 37f * design,
-            circle.Left + 30f * design, circle.Top + 37f * design);
-        shoulders.AddBezier(circle.Left + 30f * design, circle.Top + 37f * design,
-            circle.Left + 41f * design, circle.Top + 37f * design,
-            circle.Left + 50f * design, circle.Top + 44f * design,
-            circle.Left + 52f * design, circle.Top + 56f * design);
+        shoulders.AddBezier(circle.Left + 8f * unit, circle.Top + 56f * unit,
+            circle.Left + 10f * unit, circle.Top + 44f * unit,
+            circle.Left + 19f * unit, circle.Top + 37f * unit,
+            circle.Left + 30f * unit, circle.Top + 37f * unit);
+        shoulders.AddBezier(circle.Left + 30f * unit, circle.Top + 37f * unit,
+            circle.Left + 41f * unit, circle.Top + 37f * unit,
+            circle.Left + 50f * unit, circle.Top + 44f * unit,
+            circle.Left + 52f * unit, circle.Top + 56f * unit);
         shoulders.CloseFigure();
         g.FillPath(grey, shoulders);
         g.Restore(saved);
@@ -449,17 +449,17 @@ internal sealed class PopupHeader : Control
         PointF At(float x, float y) => new(left + x * unit, top + y * unit);
         // The lift is in the glyph's 24-unit grid. Fully open (_closed at 0) raises the shackle 5
         // units, which is about 4.2 px at a 20 px glyph. Fully closed adds nothing.
-        var press = -OpenLift * (1f - (float)_closed.Value);
+        var lift = -OpenLift * (1f - _closed.Value);
 
         using (var path = new GraphicsPath())
         using (var stroke = new Pen(LockShackle, 3f * unit))
         {
-            path.AddLine(At(7f, 16f + press), At(7f, 8.25f + press));
-            var arc = At(7f, 3.25f + press);
+            path.AddLine(At(7f, 16f + lift), At(7f, 8.25f + lift));
+            var arc = At(7f, 3.25f + lift);
             path.AddArc(arc.X, arc.Y, 10f * unit, 10f * unit, 180f, 180f);
             // The right leg stops at 11.5, inside the body when closed. When lifted it ends at
             // 6.5, clear of the body top at 9.5, while the left leg stays tucked behind it.
-            path.AddLine(At(17f, 8.25f + press), At(17f, 11.5f + press));
+            path.AddLine(At(17f, 8.25f + lift), At(17f, 11.5f + lift));
             g.DrawPath(stroke, path);
         }
 

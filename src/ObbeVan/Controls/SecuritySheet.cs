@@ -19,7 +19,7 @@ namespace ObbeVan.Controls
         private const int LabelHeight = 18;
         private const int ManageWidth = 116;
 
-        private const string PasteRefused = "Pasting is turned off here. Type it in yourself.";
+        private const string PasteRefusedMessage = "Pasting is turned off here. Type it in yourself.";
 
         private enum Page { Unlock, Overview, Edit, Delete }
 
@@ -109,7 +109,7 @@ namespace ObbeVan.Controls
             // Every password field is masked, accepts typing only, and answers a refused paste
             // with the shared message.
             var field = new FieldBox(string.Empty) { Secret = true, TypingOnly = true, Visible = false };
-            field.PasteRefused += delegate { ShowMessage(PasteRefused); };
+            field.PasteRefused += delegate { ShowMessage(PasteRefusedMessage); };
             return field;
         }
 
@@ -195,7 +195,7 @@ namespace ObbeVan.Controls
             // Checks run in order: current password, then length, then the repeat match, then
             // saving. The first failure clears its field and stops.
             if (wasSet && !AppPassword.Verify(_current.Value)) { Refuse("The current password is incorrect.", _current); return; }
-            if (_new.Value.Length < 4)
+            if (_new.Value.Length < AppPassword.MinLength)
             { Refuse("Choose a new password of at least 4 characters.", _new); return; }
             if (_new.Value != _repeat.Value)
             { _repeat.Value = string.Empty;
@@ -308,8 +308,8 @@ namespace ObbeVan.Controls
                     _lineBounds = new RectangleF(padX, y, inner, Math.Max(1, this.LogicalToDeviceUnits(1)));
                     y += this.LogicalToDeviceUnits(18);
 
-                    int manageWide = this.LogicalToDeviceUnits(ManageWidth);
-                    int textWidth = inner - manageWide - this.LogicalToDeviceUnits(16);
+                    int manageWidth = this.LogicalToDeviceUnits(ManageWidth);
+                    int textWidth = inner - manageWidth - this.LogicalToDeviceUnits(16);
                     int rowTop = y;
                     _rowTitleBounds = new RectangleF(padX, y, textWidth, this.LogicalToDeviceUnits(22));
                     y += this.LogicalToDeviceUnits(22) + this.LogicalToDeviceUnits(4);
@@ -319,7 +319,7 @@ namespace ObbeVan.Controls
                     // Example with row 40 and a text block of 22+4+36 = 62: the button sits
                     // (62-40)/2 = 11 below rowTop.
                     int rowBottom = Math.Max(y, rowTop + row);
-                    _manage.SetFaceBounds(new Rectangle(padX + inner - manageWide, rowTop + (rowBottom - rowTop - row) / 2, manageWide, row));
+                    _manage.SetFaceBounds(new Rectangle(padX + inner - manageWidth, rowTop + (rowBottom - rowTop - row) / 2, manageWidth, row));
                     y = rowBottom;
 
                     if (AppPassword.IsSet)

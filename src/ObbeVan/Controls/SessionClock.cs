@@ -5,15 +5,13 @@ namespace ObbeVan.Controls;
 /* Owns the ring, the face background, the digital face, and every label of the clock. Nothing here decides anything; callers pick the face and the status. */
 internal sealed class SessionClock : Control
 {
-    /// <summary>
-    /// The face Empty draws the full ring and the face, with no text.
-    /// </summary>
     public const int DialSize = 212;
     private const float RingThickness = 7f;
 
     /* Room left around the whole 200-unit ring for its shadow to spread in, so nothing outside Paint clips it. The renderer clips to the control's own bounds, so this lives inside the control rather than over a sibling. */
     public const int ShadowRoom = 12;
 
+    // The face Empty draws the full ring and the face, with no text.
     private enum Face { Empty, DailyLimit, AllDay, TimeBlock }
 
     // nothing has been drawn yet, so a control Windows asks to paint first, while the window is still revealing, must not cross the ring in fading-in orange
@@ -381,8 +379,7 @@ internal sealed class SessionClock : Control
 
         // A wider blur gets more layers, never fewer than three. For example, a blur of 6 gives 9
         // layers.
-        var root = (int)Math.Ceiling(blur * 1.5f);
-        var steps = Math.Max(3, root);
+        var steps = Math.Max(3, (int)Math.Ceiling(blur * 1.5f));
         // Each layer's opacity is 1 − (1 − o)^(1/n), so n overlapping layers compound to o. For
         // example, 0.45 over 9 layers gives about 0.064 each, an alpha of 16.
         var perStep = 1 - MathF.Pow(1 - opacity, 1f / steps);
@@ -463,16 +460,16 @@ internal sealed class SessionClock : Control
     private static string FormatRemaining(TimeSpan remaining)
     {
         var seconds = WholeSeconds(remaining);
-        var m = seconds % 60;
-        var f = seconds / 60 % 60;
+        var secs = seconds % 60;
+        var mins = seconds / 60 % 60;
         // Hours, then minutes before the comma and seconds after it, so 125 seconds reads "00:02,05"
         // and two and a half hours "02:30,00".
-        return $"{seconds / 3600:00}:{f:00},{m:00}";
+        return $"{seconds / 3600:00}:{mins:00},{secs:00}";
     }
 
     private static (float X, float Y) PointOn(float cx, float cy, float radius, float angleDegrees)
     {
-        var a = (double)angleDegrees * Math.PI / 180.0;
+        var a = angleDegrees * Math.PI / 180.0;
         // Angles are in degrees with y growing downward, so they run clockwise and −90 is the top.
         return (cx + ((float)Math.Cos(a) * radius), cy + ((float)Math.Sin(a) * radius));
     }
